@@ -1,0 +1,9 @@
+using TAInstaller.Ring;
+
+namespace TAInstaller.Interfaces
+{
+    public interface IAppEventManager
+    {
+        string Name { get; }
+    }
+}

@@ -1,0 +1,22 @@
+namespace TAInstaller.Model
+{
+    /// <summary>
+    /// Raw SMBIOS table fields; the arrays start empty rather than null.
+    /// </summary>
+    public class SMBIOStable
+    {
+        public byte m_bTableType;
+        public byte m_bFormattedSectionLength;
+        public short m_wHandle;
+        public byte[] p_bFormattedSection;
+        public byte[] p_bUnformattedSection;
+        public string[] p_sStrings;
+
+        public SMBIOStable()
+        {
+            p_bFormattedSection = new byte[0];
+            p_bUnformattedSection = new byte[0];
+            p_sStrings = new string[0];
+        }
+    }
+}
