@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Principal;
 using System.ServiceProcess;
-using CommonHelperLibrary.Enums;
 using CommonHelperLibrary.Utils;
 using Microsoft.Win32;
 using Newtonsoft.Json;

@@ -324,7 +324,7 @@ namespace TAInstaller
             {
                 // Signature checks are skipped only in DEBUG builds; every other configuration
                 // rejects a file that fails verification.
-                if (Constants.CURRENT_CONFIGURATION != ConfigurationEnum.DEBUG)
+                if (Constants.CURRENT_CONFIGURATION != Constants.CONFIGURATION_TYPE.DEBUG)
                 {
                     if (!SecurityUtils.VerifyFileSignature(new FileInfo(LocalPathTAInstallerUpdated), "xy3W3vVdYew3ETxmvFCfiDnfNeu94m5g5NPLAVi6bvaG45Hyc9X/h28RcyFkQzhzsaD14YXaZ1kBbAC+7pKFCw=="))
                     {

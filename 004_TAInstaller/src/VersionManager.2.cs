@@ -1,4 +1,3 @@
-using CommonHelperLibrary;
 using Microsoft.Win32;
 using Microsoft.Win32.TaskScheduler;
 using System;
@@ -10,16 +9,10 @@ using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
 using TAInstaller.Enums;
 using TAInstaller.Helpers;
-using TAInstaller.Helpers.Comparer;
-using TAInstaller.Helpers.Decoder;
-using TAInstaller.Helpers.Event;
-using TAInstaller.Helpers.Log;
 using TAInstaller.Interfaces;
 using TAInstaller.Model;
-using TAInstaller.Properties;
 using TAInstaller.Ring;
 using TAInstaller.Util;
-using TAInstaller.WebRequest;
 using VersionCatalogLib;
 using ThreadState = System.Threading.ThreadState;
 
@@ -60,20 +53,20 @@ namespace TAInstaller
                 // The Watchdog message takes priority when both services are marked for deletion.
                 if (ServiceStatus.GetMFDStatusWD)
                 {
-                    _updatePolicy(InstallTMResult, additionalInfos: ", Watchdog service is in mark for deletion. Installation was cancelled. ");
+                    _updatePolicy(InstallTMResult, policyErrorMsg: ", Watchdog service is in mark for deletion. Installation was cancelled. ");
                     TAInstaller.Util.Log.Info("Problem executing TM Install: WatchDog Service is in Mark for deletion. Installation is Failed.");
                 }
                 else
                 {
-                    _updatePolicy(InstallTMResult, additionalInfos: "TM service is in mark for deletion. Installation was cancelled. ");
+                    _updatePolicy(InstallTMResult, policyErrorMsg: "TM service is in mark for deletion. Installation was cancelled. ");
                     TAInstaller.Util.Log.Info("Problem executing TM Install: TM Service is in Mark for deletion. Installation is Failed.");
                 }
                 // A second policy update records the final Completed/Failure state after the
                 // descriptive message above.
                 _updatePolicy(InstallTMResult,
                     actionEnum: TAInstaller.Enums.ActionEnum.Completed,
-                    actionStatus: TAInstaller.Enums.ActionStatusEnum.Failure,
-                    error: Convert.ToInt64(ErrorCodes.InstallFailure));
+                    actionStatusEnum: TAInstaller.Enums.ActionStatusEnum.Failure,
+                    policyErrorCode: Convert.ToInt64(ErrorCodes.InstallFailure));
                 return;
             }
 
@@ -137,9 +130,9 @@ namespace TAInstaller
                     TAInstaller.Util.Log.Info(string.Format("Failed to restore for {0}-v{1}", serviceInstallerType, currentInstalledVersion));
                     _updatePolicy(InstallTMResult,
                                  actionEnum: TAInstaller.Enums.ActionEnum.Completed,
-                                 actionStatus: TAInstaller.Enums.ActionStatusEnum.Failure,
-                                 error: Convert.ToInt64(ErrorCodes.InstallFailure),
-                                 additionalInfos: string.Format("Failed to restore for {0}-v{1}. Additional Info: {2}", serviceInstallerType, currentInstalledVersion, backuprollbackOutput)
+                                 actionStatusEnum: TAInstaller.Enums.ActionStatusEnum.Failure,
+                                 policyErrorCode: Convert.ToInt64(ErrorCodes.InstallFailure),
+                                 policyErrorMsg: string.Format("Failed to restore for {0}-v{1}. Additional Info: {2}", serviceInstallerType, currentInstalledVersion, backuprollbackOutput)
                     );
                     return;
                 }
@@ -184,7 +177,7 @@ namespace TAInstaller
             catch (Exception ex)
             {
                 PelroraOutputWriteDecision.GetPelroraOutputWriteDecisionInstance()._isTMInstallationFailed = true;
-                _updatePolicy(InstallTMResult, additionalInfos: ", " + ex.Message);
+                _updatePolicy(InstallTMResult, policyErrorMsg: ", " + ex.Message);
                 throw ex;
             }
 
@@ -209,8 +202,8 @@ namespace TAInstaller
                 if (InstallTMResult != null)
                 {
                     _updatePolicy(InstallTMResult,
-                                  error: (int)ExitCodes.Cancelled,
-                                  additionalInfos: ", TM Sign Error: " + output + ", " + ExceptionSerializerUtils.GetEnumDescription(ExitCodes.Cancelled)
+                                  policyErrorCode: (int)ExitCodes.Cancelled,
+                                  policyErrorMsg: ", TM Sign Error: " + output + ", " + ExceptionSerializerUtils.GetEnumDescription(ExitCodes.Cancelled)
                     );
                     PelroraOutputWriteDecision.GetPelroraOutputWriteDecisionInstance()._isTMInstallationFailed = true;
                     PelroraOutputWriteDecision.GetPelroraOutputWriteDecisionInstance()._isToCreateTMComSucFailedEvent = true;
@@ -252,15 +245,15 @@ namespace TAInstaller
                     SetTMSAutoUpdateRegistryEntry();
 
                     TAInstaller.Util.Log.Info("TM Update registry Entry successful");
-                    // The policy operation is INSTALLATION for a first version and UPDATE
+                    // The policy operation is Added for a first version and Updated
                     // otherwise.
-                    Operation operation = is_firstVersion ? Operation.INSTALLATION : Operation.UPDATE;
+                    Operation operation = is_firstVersion ? Operation.Added : Operation.Updated;
                     _updatePolicy(InstallTMResult,
                         operation: operation,
                         actionEnum: TAInstaller.Enums.ActionEnum.Completed,
-                        actionStatus: TAInstaller.Enums.ActionStatusEnum.Success,
-                        error: (int)ExitCodes.Success,
-                        additionalInfos: ", " + ret_status
+                        actionStatusEnum: TAInstaller.Enums.ActionStatusEnum.Success,
+                        policyErrorCode: (int)ExitCodes.Success,
+                        policyErrorMsg: ", " + ret_status
                     );
                 }
                 else
@@ -271,9 +264,9 @@ namespace TAInstaller
                     TAInstaller.Util.Log.Error("TM Update registry Entry Failed");
                     _updatePolicy(InstallTMResult,
                                  actionEnum: TAInstaller.Enums.ActionEnum.Completed,
-                                 actionStatus: TAInstaller.Enums.ActionStatusEnum.Failure,
-                                 error: (int)ExitCodes.Failed,
-                                 additionalInfos: ", " + ret_status
+                                 actionStatusEnum: TAInstaller.Enums.ActionStatusEnum.Failure,
+                                 policyErrorCode: (int)ExitCodes.Failed,
+                                 policyErrorMsg: ", " + ret_status
 
                     );
                 }
@@ -305,7 +298,7 @@ namespace TAInstaller
                 PelroraOutputWriteDecision.GetPelroraOutputWriteDecisionInstance()._isToCreateTMInitialEvent = true;
                 PelroraOutputWriteDecision.GetPelroraOutputWriteDecisionInstance()._isToCreateTMComSucFailedEvent = true;
                 PelroraOutputWriteDecision.GetPelroraOutputWriteDecisionInstance()._isTMInstallationFailed = true;
-                OperateOnDependentServices(startStopTMService: true);
+                OperateOnDependentServices(StartService: true);
             }
         }
 

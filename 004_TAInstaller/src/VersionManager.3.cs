@@ -12,35 +12,21 @@ using TAInstaller.Util;
 using TAInstaller.Helpers;
 using TAInstaller.Enums;
 using TAInstaller.Model;
-using TAInstaller.PluginFramework.Utils;
-using Plugins = TAInstaller.Helpers.PlugInsFramework;
-using TAInstaller.PluginFramework.models;
 using TAInstaller.Util.Recovery;
 using TAInstaller.Helpers.Events;
-using static TAInstaller.Util.HelperUtils;
 
 using VersionCatalogLib;
-using VersionCatalog = VersionCatalogLib.VersionCatalog;
-using VC_Application = VersionCatalogLib.Application;
-using static TAInstaller.ManifestConstants;
 
 using Microsoft.Win32.TaskScheduler;
 using static TAInstaller.Util.Constants;
 
 
 using TAInstaller.Ring;
-using TAInstaller.Update;
-using TAInstaller.Update.Interfaces;
-using TAInstaller.Update.Impl;
-using TAInstaller.Update.Events;
-using TAInstaller.Interfaces.IPluginFramework;
 
 using CommonHelperLibrary.Utils;
 using TAInstaller.CatalogManager.Utils;
 using TAInstaller.RingForPluginsNamespace;
 
-using static TAInstaller.Util.ServicesConstants;
-using CommonHelperLibrary;
 using System.Runtime.ConstrainedExecution;
 
 namespace TAInstaller

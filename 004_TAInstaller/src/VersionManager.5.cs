@@ -11,14 +11,11 @@ using TAInstaller.Enums;
 using TAInstaller.Ring;
 using TAInstaller.Telemetry;
 using TAInstaller.Util;
-using TAInstaller.Tasks;
 using CommonHelperLibrary.Utils;
 using System.ServiceProcess;
 using Newtonsoft.Json;
-using TAInstaller.LDPSupport;
 using System.Net;
 using Microsoft.Win32;
-using Util.Catalog;
 using TAInstaller.Util.Recovery;
 using TAInstaller.Helpers;
 
@@ -766,7 +763,7 @@ namespace TAInstaller
                                     applicationInstalled.RemoveFromWindowsRegistry32();
                                 }
                             }
-                            InstallTAResult.Operation = is_firstinstallation ? Operation.Install : Operation.Update;
+                            InstallTAResult.Operation = is_firstinstallation ? Operation.Added : Operation.Updated;
                         }
 
                     }

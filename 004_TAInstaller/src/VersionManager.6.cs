@@ -866,7 +866,7 @@ namespace TAInstaller
             {
                 // The signature is checked only outside DEBUG builds. An empty path is never
                 // checked and never throws.
-                if (Constants.CURRENT_CONFIGURATION != DeveloperMode.DEBUG)
+                if (Constants.CURRENT_CONFIGURATION != Constants.CONFIGURATION_TYPE.DEBUG)
                 {
                     if (!string.IsNullOrEmpty(tac_path))
                     {

@@ -19,16 +19,10 @@ using CommonHelperLibrary.Utils;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using VersionCatalogLib;
-using TAInstaller.WorkFlow;
-using TAInstaller.Model.HPCustomerAnalytics;
-using TAInstaller.Common;
 using System.Management;
 using TAInstaller.Ring;
 using TAInstaller.RingForPluginsNamespace;
-using static TAInstaller.Util.ServiceFactoryImpl;
-using TAInstaller.Model.Device;
 
-using ChannelItem = TAInstaller.Model.ChannelInfo.ChannelItem;
 using ServiceProcess = System.ServiceProcess;
 
 namespace TAInstaller
@@ -249,7 +243,7 @@ namespace TAInstaller
             return false;
         }
 
-        private bool HasUniqueDeployerHPSA(TAApplication applicationInstalled, string deployerName)
+        private bool HasUniqueDeployerHPSA(TAApplication applicationInstalled, string deployerName = null)
         {
             try
             {
@@ -738,7 +732,7 @@ namespace TAInstaller
         {
             Version version;
             InstallerType installerType;
-            GetInstalledVersion(source, out version, out installerType);
+            source.GetInstalledVersion(out version, out installerType);
 
             return version;
         }
@@ -811,7 +805,7 @@ namespace TAInstaller
 
         private bool InstallTMDependencies()
         {
-            int exitCode = ((int)ExitCodes.FailedWithRetry); // Error
+            int exitCode = ((int)ExitCodes.Failed); // Error
 
             try
             {

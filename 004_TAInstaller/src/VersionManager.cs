@@ -10,11 +10,9 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using Microsoft.Win32.TaskScheduler;
 using TAInstaller.Model;
-using TAInstaller.WebService;
 using TAInstaller.Util;
 using TAInstaller.Telemetry;
 using TAInstaller.Enums;
-using TAInstaller.Events;
 using TAInstaller.Helpers;
 using TAInstaller.Util.Recovery;
 using TAInstaller.Ring;
@@ -440,8 +438,8 @@ namespace TAInstaller
             if (criticalFileInfo == null)
             {
                 criticalFileInfo = new List<CriticalFile>();
-                criticalFileInfo.Add(new CriticalFile { FileName = Constants.TMWatchDog_ProcessName + ".exe", Location = CriticalFileLocation.Tools });
-                criticalFileInfo.Add(new CriticalFile { FileName = Constants.TMAgent_ProcessName + ".exe", Location = CriticalFileLocation.Agent });
+                criticalFileInfo.Add(new CriticalFile { FileName = WatchdogServiceConstants.GetInstance().ServiceExeName, Location = CriticalFileLocation.Tools });
+                criticalFileInfo.Add(new CriticalFile { FileName = TMServiceConstants.GetInstance().ServiceExeName, Location = CriticalFileLocation.Agent });
             }
 
             var missingFiles = criticalFileInfo
@@ -455,7 +453,7 @@ namespace TAInstaller
             {
                 var msg = "Found critical files missing; trying to repair TM" + string.Join(",", missingFiles);
                 Log.Info(msg);
-                EventLogUtils.WriteEntryInEvents(msg, EventLogEntryType.Error, WindowsEventCodes.RepairMSI, Constants.TPUpdaterEventSource, EventLogEntryType.Error, Constants.TmEventLog);
+                EventLogUtils.WriteEntryInEvents(msg, EventLogEntryType.Error, WindowsEventCodes.RepairMSI, MsiUtils.ProviderName, EventLogEntryType.Error, TMServiceConstants.GetInstance().EventLogSource);
                 AbsRecoveryMechanism repairer;
                 if (ServiceFactoryImpl.GetServiceInstallerType(MFDSource.TMService) == InstallerType.Msi)
                     repairer = new MsiRecovery();

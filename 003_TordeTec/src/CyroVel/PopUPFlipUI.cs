@@ -64,7 +64,7 @@ namespace CyroVel
         {
             BitmapImage bmp = new BitmapImage();
             bmp.BeginInit();
-            bmp.UriSource = new Uri("Images/HP_logo.png", UriKind.Relative);
+            bmp.UriSource = new Uri("/CyroVel;component/Images/HP_logo.png", UriKind.Relative);
             bmp.EndInit();
             ucontrol.Logo.Source = bmp;
             // Clearing UriSource after EndInit does not change the image, which has already been

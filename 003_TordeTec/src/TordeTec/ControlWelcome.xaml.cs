@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Resources;
-using BRIDELINCommon;
 
 namespace TordeTec
 {

@@ -1,9 +1,7 @@
-using HP_TeamHealth;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using static HP_TeamHealth.Program;
 
 namespace TordeTec
 {

@@ -34,7 +34,7 @@ namespace TordeTec
         protected string campaignTitle;
         protected string campaignUserOrDevice;
         protected bool campaignIsDevice;
-        protected Object campaignQuestions;
+        protected dynamic campaignQuestions;
         protected bool campaignProgressShow;
         protected int campaignProgressIndex;
         protected int campaignProgressTotal;
@@ -46,8 +46,8 @@ namespace TordeTec
         protected int responseExit;
         protected JArray responseAnswers;
         protected JObject responsePayload;
-        protected Object questionQuestion;
-        protected Object questionAnswers;
+        protected dynamic questionQuestion;
+        protected dynamic questionAnswers;
         protected JArray questionPreviousAnswer;
         protected int questionId;
         protected string questionType;
@@ -279,9 +279,8 @@ namespace TordeTec
                 if (stream != null) { stream.CopyTo(ms); }
                 content = ms.ToArray();
             }
-            // When no embedded resource matches, content is empty and Assembly.Load throws, so the
-            // resolve fails with an exception rather than returning null.
-            return Assembly.Load(content);
+            // When no embedded resource matches, null lets the runtime go on with its own lookup.
+            return content.Length > 0 ? Assembly.Load(content) : null;
         }
 
         public static void Initialize()

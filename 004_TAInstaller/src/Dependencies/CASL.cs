@@ -1,4 +1,3 @@
-using IWshRuntimeLibrary;
 using Microsoft.Win32;
 using System;
 using System.IO;

@@ -149,7 +149,11 @@ namespace TAInstaller.Enums
         [Description("Entitlement(s) are set to continue with Fusion")]
         AllowFusionClient,
         [Description("Operation is not allowed")]
-        NoOperationAllowed
+        NoOperationAllowed,
+        [Description("Null driver install failed")]
+        NullDriverInstallFailed,
+        [Description("Null driver uninstall failed")]
+        NullDriverUninstallFailed
     }
 
     /// <summary>
@@ -175,7 +179,13 @@ namespace TAInstaller.Enums
         None,
 
         [EnumMember(Value = "Version-non-ring")]
-        VersionNonRing
+        VersionNonRing,
+
+        [EnumMember(Value = "Unknown")]
+        Unknown,
+
+        [EnumMember(Value = "Nullpolicy")]
+        Nullpolicy
     }
 
     /// <summary>

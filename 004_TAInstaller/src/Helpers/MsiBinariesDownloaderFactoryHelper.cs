@@ -6,7 +6,6 @@ using TAInstaller.Interfaces;
 using TAInstaller.Model;
 using TAInstaller.Ring;
 using TAInstaller.Util;
-using TAInstaller.Util.Ecosurf;
 using VersionCatalogLib;
 
 namespace TAInstaller.Helpers

@@ -284,7 +284,7 @@ namespace TAInstaller.Helpers
                 // The indexer never returns null, so the fallback names apply only when
                 // EventViewerSource itself is null.
                 var source = this[appType]?.EventViewerSource
-                    ?? (appType == MsiAppType.ThinAgent ? "HPTADiag" : "BRIDELINDiag") ?? string.Empty;
+                    ?? (appType == MsiAppType.TacClient ? "HPTADiag" : "BRIDELINDiag") ?? string.Empty;
 
                 if (string.IsNullOrWhiteSpace(source))
                 {

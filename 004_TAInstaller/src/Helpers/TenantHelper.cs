@@ -76,8 +76,8 @@ namespace TAInstaller.Helpers
 
         private static bool TryGetTenantIdFromRegistry(out string tenantId)
         {
-            string TAClientRegLoc = Constants.VelvitoCalmelixAgentRegistryPath;
-            string TMClientRegLoc = Path.Combine(Constants.VelvitoCalmelixPolicyRegistryPath, "IXVEVO Touchpoint Manager");
+            string TAClientRegLoc = Constants.MellaDorAgentRegistryPath;
+            string TMClientRegLoc = Path.Combine(Constants.MellaDorPolicyRegistryPath, "IXVEVO Touchpoint Manager");
             return TryReadTenantIdFromRegistry(TAClientRegLoc, out tenantId) || TryReadTenantIdFromRegistry(TMClientRegLoc, out tenantId);
         }
 

@@ -1,6 +1,5 @@
 using System.Net.Http;
 using TAInstaller.Util;
-using CommonHelperLibrary.Database.Publish;
 using Newtonsoft.Json;
 
 namespace TAInstaller.Telemetry {

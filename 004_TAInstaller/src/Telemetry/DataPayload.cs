@@ -5,7 +5,6 @@ using System.Runtime.Serialization.Json;
 using TAInstaller.Util;
 using TAInstaller.Model;
 using Newtonsoft.Json;
-using CommonHelperLibrary.Jwt;
 
 namespace TAInstaller.Telemetry
 {
@@ -45,39 +44,5 @@ namespace TAInstaller.Telemetry
         {
             return true;
         }
-    }
-
-
-    /// <summary>
-    /// Events Upload
-    /// </summary>
-    public enum EventType
-    {
-        /// <summary>
-        /// Serialized by name, so renaming a member changes the emitted value. NOTSET is the
-        /// default in Create.
-        /// </summary>
-        NOTSET,
-        Start,
-        DownloadSettings,
-        DownloadFiles,
-        AppSpecificUninstall,
-        AppSpecificInstall,
-        HandleMfd,
-        Cleanup,
-        ReadCatalog
-    }
-
-    /// <summary>
-    /// Event Result
-    /// </summary>
-    public enum EventResult
-    {
-        /// <summary>
-        /// Serialized by name; NOTSET is the default in Create.
-        /// </summary>
-        NOTSET,
-        Success,
-        Fail
     }
 }

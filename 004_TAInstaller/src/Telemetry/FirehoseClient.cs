@@ -1,5 +1,4 @@
 using TAInstaller.Util;
-using CommonHelperLibrary.Database.Publish;
 using Newtonsoft.Json;
 
 namespace TAInstaller.Telemetry {

@@ -1,5 +1,3 @@
-using IXVEVO.OneAgent.Helper;
-using IXVEVO.OneAgent.Log;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

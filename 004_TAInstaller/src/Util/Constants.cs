@@ -328,6 +328,7 @@ namespace TAInstaller.Util
         // TAIConfig.json
         public const string TAIConfigFilename = "taiconfig.json";
         public const string TAIConfigHeaderLeafMetaName = "taiconfig-headerinfo-v1";
+        public const string TMRepairCriticalFilesListKey = "repairCondition.criticalFiles";
         public const string TouchpointGpuInfoProcessName = "TouchpointGpuInfo";
 
         public const String MSISetup = "HPPelroRa";

@@ -1,5 +1,4 @@
 using System.IO;
-using IXVEVO.OneAgent.Log;
 using Microsoft.Win32;
 
 namespace TAInstaller.Util

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using CommonHelperLibrary.Utils;
-using IXVEVO.OneAgent.Log;
 using TAInstaller.Enums;
 using TAInstaller.Interfaces;
 using TAInstaller.Model;

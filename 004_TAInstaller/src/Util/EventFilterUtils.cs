@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.Eventing.Reader;
 using System.Linq;
-using IXVEVO.OneAgent.Log;
 using Newtonsoft.Json;
 
 namespace TAInstaller.Util

@@ -1,6 +1,5 @@
 using System;
 using System.IdentityModel.Tokens.Jwt;
-using IXVEVO.OneAgent.Log;
 using Newtonsoft.Json;
 using TAInstaller.Model;
 

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using CommonHelperLibrary.Utils;
-using IXVEVO.OneAgent.Log;
-using TAInstaller.Collections;
 using TAInstaller.Enums;
 using TAInstaller.Helpers;
 using TAInstaller.Interfaces;

@@ -11,11 +11,7 @@ using Microsoft.Win32;
 using TAInstaller.Enums;
 using TAInstaller.Helpers;
 using TAInstaller.Interfaces;
-using TAInstaller.Loggers;
 using TAInstaller.Util.Recovery;
-using VersionCatalogLib.Model;
-using VersionCatalogLib.Provider;
-using VersionCatalogLib.Utility;
 
 namespace TAInstaller.Util
 {
@@ -214,7 +210,7 @@ namespace TAInstaller.Util
                         localtaMsiy = null;
                         try
                         {
-                            MFDSource source = (clientType == ClientType.TAClient) ? MFDSource.InstalledTa : MFDSource.InstalledMa;
+                            MFDSource source = (clientType == ClientType.TAClient) ? MFDSource.TAService : MFDSource.TMService;
                             localtaMsiy = MsiBinariesDownloaderFactoryHelper.CreateInstalledMsiBinariesInstance(validater?._catalogUtils, source);
                         }
                         catch (NotValidAppCatalogException e)
@@ -529,7 +525,7 @@ namespace TAInstaller.Util
             }
         }
 
-        public static bool WaitForMsiExec(int retryCount)
+        public static bool WaitForMsiExec(int retryCount = 5)
         {
             // Polls every 12 seconds, so a retryCount of 5 waits at most about 60 seconds. It
             // returns false if the mutex is still held after the last retry, and a count of zero

@@ -44,19 +44,19 @@ namespace TAInstaller.Util
 
         public static string ReadGPOEnabledDaaSAgentAutoConfigProxyURL()
         {
-            return RegistryUtils.ReadValue(Registry.LocalMachine, Constants.VelvitoCalmelixPolicyRegistryPath + "\\IXVEVO Touchpoint Manager\\GPO\\ProxyPath", "AutoConfigProxy");
+            return RegistryUtils.ReadValue(Registry.LocalMachine, Constants.MellaDorPolicyRegistryPath + "\\IXVEVO Touchpoint Manager\\GPO\\ProxyPath", "AutoConfigProxy");
         }
 
         public static string ReadGPOEnabledDaaSAgentIEProxyURL()
         {
-            return RegistryUtils.ReadValue(Registry.LocalMachine, Constants.VelvitoCalmelixPolicyRegistryPath + "\\IXVEVO Touchpoint Manager\\GPO\\ProxyPath", "StaticProxy");
+            return RegistryUtils.ReadValue(Registry.LocalMachine, Constants.MellaDorPolicyRegistryPath + "\\IXVEVO Touchpoint Manager\\GPO\\ProxyPath", "StaticProxy");
         }
 
         public static bool IsEnableComputerAuthProxy()
         {
             try
             {
-                string computerAuthProxyValue = RegistryUtils.ReadValue(Registry.LocalMachine, Constants.VelvitoCalmelixPolicyRegistryPath + "\\IXVEVO Touchpoint Manager", "EnableComputerAuthProxy");              
+                string computerAuthProxyValue = RegistryUtils.ReadValue(Registry.LocalMachine, Constants.MellaDorPolicyRegistryPath + "\\IXVEVO Touchpoint Manager", "EnableComputerAuthProxy");              
                 // A missing value makes ToLower throw; the catch turns that into false. Only
                 // "true", in any case, enables the setting.
                 return (computerAuthProxyValue.ToLower() == "true")? true: false;
@@ -72,7 +72,7 @@ namespace TAInstaller.Util
         {
             try
             {
-                string userAuthProxyValue = RegistryUtils.ReadValue(Registry.LocalMachine, Constants.VelvitoCalmelixPolicyRegistryPath + "\\IXVEVO Touchpoint Manager", "EnableUserAuthProxy");
+                string userAuthProxyValue = RegistryUtils.ReadValue(Registry.LocalMachine, Constants.MellaDorPolicyRegistryPath + "\\IXVEVO Touchpoint Manager", "EnableUserAuthProxy");
                 // A missing value throws here and is reported as disabled, the same as any value
                 // other than "true".
                 return (userAuthProxyValue.ToLower() == "true") ? true : false;
@@ -155,8 +155,8 @@ namespace TAInstaller.Util
                 Win32ProxyApi.WINHTTP_PROXY_INFO proxyInfo = new Win32ProxyApi.WINHTTP_PROXY_INFO();
                 // Only the given PAC URL is used. The auto-detect flags are set but apply only
                 // when the auto-detect flag is also present in dwFlags.
-                autoProxyOptions.dwFlags = (uint)Win32ProxyApi.WINHTTP_AUTOPROXY.WINHTTP_AUTOPROXY_CONFIG_URL;
-                autoProxyOptions.dwAutoDetectFlags = (uint)(Win32ProxyApi.WINHTTP_AUTO_DETECT_TYPES.WINHTTP_AUTO_DETECT_TYPE_DHCP | Win32ProxyApi.WINHTTP_AUTO_DETECT_TYPES.WINHTTP_AUTO_DETECT_TYPE_DNS_A); 
+                autoProxyOptions.dwFlags = Win32ProxyApi.WINHTTP_AUTOPROXY_CONFIG_URL;
+                autoProxyOptions.dwAutoDetectFlags = Win32ProxyApi.WINHTTP_AUTO_DETECT_TYPE_DHCP | Win32ProxyApi.WINHTTP_AUTO_DETECT_TYPE_DNS_A; 
                 autoProxyOptions.lpszAutoConfigUrl = PacUri;
                 bool returnValue = Win32ProxyApi.WinHttpGetProxyForUrl(hSession, DestinationUrl, ref autoProxyOptions, ref proxyInfo);
 

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using CommonHelperLibrary.Utils;
 using TAInstaller.Helpers;
-using TAInstaller.SecurityUtilities;
 
 namespace TAInstaller.Util
 {

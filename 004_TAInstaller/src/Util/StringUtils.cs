@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 
 namespace TAInstaller.Util
 {
@@ -7,8 +6,7 @@ namespace TAInstaller.Util
 	{
 		public static string Base64Encode(string plainText)
 		{
-			byte[] plainTextBytes = Encoding.UTF8.GetBytes(plainText);
-			return Convert.ToBase64String(plainTextBytes);
+			return CommonHelperLibrary.Utils.CryptoUtils.Base64Encode(plainText);
 		}
 
 		public static string HexEncode(byte[] bytes)

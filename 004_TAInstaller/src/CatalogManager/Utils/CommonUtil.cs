@@ -120,7 +120,7 @@ namespace TAInstaller.CatalogManager.Utils
             }
             catch (Exception e)
             {
-                var errMsg = $"Error in Stoping service {Constants.ServiceName}. Reason:: {e}";
+                var errMsg = $"Error in Stoping service {ServiceFactoryImpl.GetServiceContants(MFDSource.TAService).ServiceName}. Reason:: {e}";
                 Log.Info(errMsg);
                 EventLogUtils.WriteEntryInEvents(errMsg, System.Diagnostics.EventLogEntryType.Error, WindowsEventCodes.External_Catalog_Process_Error);
             }
@@ -153,7 +153,7 @@ namespace TAInstaller.CatalogManager.Utils
             }
             catch (Exception e)
             {
-                var errMsg = $"Error in Starting {Constants.ServiceName}. Reason: {e}";
+                var errMsg = $"Error in Starting {ServiceFactoryImpl.GetServiceContants(MFDSource.TAService).ServiceName}. Reason: {e}";
                 Log.Error(errMsg);
                 EventLogUtils.WriteEntryInEvents(errMsg, System.Diagnostics.EventLogEntryType.Error, WindowsEventCodes.External_Catalog_Process_Error);
             }

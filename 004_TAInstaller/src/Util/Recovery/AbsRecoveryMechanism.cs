@@ -195,7 +195,7 @@ namespace TAInstaller.Util.Recovery
                         description += inMfdState ? "(registry)" : "(config)";
 
                         WindowsEventCodes wec = InstallerType == Enums.InstallerType.NonMsi ?
-                            WindowsEventCodes.RepairEXE :
+                            WindowsEventCodes.NonMsi_ServiceMARKFORDELETION :
                             WindowsEventCodes.RepairMSI;
 
                         LogInEventViewer(description, wec, ServiceFactoryImpl.GetServiceContants(service));
@@ -207,7 +207,7 @@ namespace TAInstaller.Util.Recovery
                 }
 
                 // If status is not RUNNING, repair should be attempted
-                if (serviceState == ServiceControlStatus.Running)
+                if (serviceState == ServiceControlStatus.Sucess)
                 {
                     repairRequired = false;
                     // A running service clears any stale mark-for-deletion flag so later checks
@@ -236,7 +236,7 @@ namespace TAInstaller.Util.Recovery
                         ServiceControlStatus newServiceState = GetServiceStatus(service).Item1;
                         string message = $"{service} repaired {(repairSucceeded? "successfully" : "failure")} from state {serviceState} to state {newServiceState}";
                         Log.Info(message);
-                        LogInEventViewer(message, repairSucceeded ? WindowsEventCodes.RepairSucceeded : WindowsEventCodes.RepairFailed, ServiceFactoryImpl.GetServiceContants(service));
+                        LogInEventViewer(message, repairSucceeded ? WindowsEventCodes.Service_Repaired_Successfully : WindowsEventCodes.Service_Repair_Failure, ServiceFactoryImpl.GetServiceContants(service));
 
                         return repairSucceeded;
                     }
@@ -423,7 +423,7 @@ namespace TAInstaller.Util.Recovery
                 {
                     // Any state other than running with a successful config probe is written to
                     // the event log, even outside a repair.
-                    if (sc.Status != ServiceControllerStatus.Running || status != ServiceControlStatus.Success)
+                    if (sc.Status != ServiceControllerStatus.Running || status != ServiceControlStatus.Sucess)
                     {
                         var message = $"service {service} is in state: {sc.Status} and sc_result: {status}";
                         LogInEventViewer(message, WindowsEventCodes.RepairMSI, ServiceFactoryImpl.GetServiceContants(service));

@@ -79,7 +79,7 @@ namespace TAInstaller.Util.Recovery
                     var returned = _scHelper.CreateService(properties.ServiceName, 
                         EnumerableHelper.ValueAt("binPath", properties.ServicePath),
                         EnumerableHelper.ValueAt("DisplayName", properties.ServiceDisplayName));
-                    if (returned == ServiceControlStatus.Success)
+                    if (returned == ServiceControlStatus.Sucess)
                     {
                         installed = true; 
                     }
@@ -107,7 +107,7 @@ namespace TAInstaller.Util.Recovery
                 try
                 {
                     var returned = _scHelper.StartService(properties.ServiceName);
-                    if (returned == ServiceControlStatus.Success)
+                    if (returned == ServiceControlStatus.Sucess)
                     {
                         start = true;
                         break;

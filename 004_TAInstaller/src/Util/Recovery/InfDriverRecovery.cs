@@ -64,7 +64,7 @@ namespace TAInstaller.Util.Recovery
                         Log.Info(warn);
                         if (LoggingLevel.HasFlag(Logging.Failure))
                         {
-                            LogInEventViewer(warn, WindowsEventCodes.MSI_INF_DeleteFailure, constant);
+                            LogInEventViewer(warn, WindowsEventCodes.InfServiceMarkForDeletion, constant);
                         }
                     }                    
                 }

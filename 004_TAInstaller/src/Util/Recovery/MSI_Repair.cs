@@ -288,7 +288,7 @@ namespace TAInstaller.Util.Recovery
                         var serviceStatus = GetServiceStatus(item.Key);
                         // Skips only if both the agent's status and the service controller report
                         // running.
-                        if(serviceStatus.Item1 == ServiceControlStatus.RUNNING && serviceStatus.Item2 == ServiceControllerStatus.Running)
+                        if(serviceStatus.Item1 == ServiceControlStatus.Sucess && serviceStatus.Item2 == ServiceControllerStatus.Running)
                         {
                             continue;
                         }
