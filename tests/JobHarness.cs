@@ -10,6 +10,9 @@ using Newtonsoft.Json.Linq;
 using TAInstaller.Util;
 using Xunit;
 
+// Tests share this machine's registry and the program's data folder: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// Runs TAInstaller's Program.Main through the Launcher under Mono with the tests' own RSA key,
 /// a manifest signed with it, and files served from 127.0.0.1. Job tests share one machine state
@@ -25,6 +28,11 @@ public sealed class JobHarness : IDisposable, ICollectionFixture<JobHarness>
 	public readonly string DataFolder = Constants.TAINSTALLER_LOGFOLDER_TEMP;
 	/// <summary>Served content by path ("/v2/versioncatalog.json"); a value may set headers first.</summary>
 	public readonly ConcurrentDictionary<string, Func<HttpListenerResponse, byte[]>> Files = new ConcurrentDictionary<string, Func<HttpListenerResponse, byte[]>>();
+	/// <summary>
+	/// When set, called with each run's fresh working folder before the program starts: under Mono the
+	/// Program Files folders are empty strings, so the program's paths below them resolve there.
+	/// </summary>
+	public Action<string> PrepareWorkFolder;
 	private readonly HttpListener _server = new HttpListener();
 
 	public JobHarness()
@@ -61,12 +69,29 @@ public sealed class JobHarness : IDisposable, ICollectionFixture<JobHarness>
 		File.WriteAllText(Path.Combine(BinFolder, Constants.MANIFEST_LOCAL_FILE_NAME), signed ? Sign(manifest) : manifest + "\r\nbm90IGEgc2lnbmF0dXJl");
 	}
 
+	/// <summary>
+	/// Serves taiconfig.json (signed) where the program downloads it (beside InstallerLatestVersionUrl)
+	/// and drops the cached copy in the data folder, so the next run loads this one; null stops serving it.
+	/// </summary>
+	public void ServeConfig(string config)
+	{
+		File.Delete(Path.Combine(DataFolder, "taiconfig.json"));
+		if (config == null)
+		{
+			Files.TryRemove("/installer/taiconfig.json", out _);
+			return;
+		}
+		var signed = System.Text.Encoding.UTF8.GetBytes(Sign(config));
+		Files["/installer/taiconfig.json"] = response => signed;
+	}
+
 	/// <summary>Runs the launcher with the given switches; returns the exit code and the log lines it wrote.</summary>
 	public (int ExitCode, string Log) Run(params string[] args)
 	{
 		var logFile = Path.Combine(DataFolder, "log_" + DateTime.Now.ToString("yyyyMMdd") + ".txt");
 		long start = File.Exists(logFile) ? new FileInfo(logFile).Length : 0;
 		var work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tai-" + Guid.NewGuid().ToString("N")));
+		PrepareWorkFolder?.Invoke(work.FullName);
 		var info = new ProcessStartInfo("mono", $"\"{Path.Combine(BinFolder, "Launcher.exe")}\" \"{PublicKey}\" " + string.Join(" ", args))
 		{
 			UseShellExecute = false,
@@ -93,6 +118,7 @@ public sealed class JobHarness : IDisposable, ICollectionFixture<JobHarness>
 	{
 		_server.Close();
 		File.Delete(Path.Combine(BinFolder, Constants.MANIFEST_LOCAL_FILE_NAME));
+		File.Delete(Path.Combine(DataFolder, "taiconfig.json"));
 	}
 
 	private static int FreePort()

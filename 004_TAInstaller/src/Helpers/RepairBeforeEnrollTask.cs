@@ -9,10 +9,23 @@ namespace TAInstaller.Helpers
     internal class RepairBeforeEnrollTask
     {
         /// <summary>
-        /// Every task type currently yields null, so PerformRepairTasks runs nothing.
+        /// The registry tasks, or the file, folder and log tasks; null for an unknown type.
         /// </summary>
         public static IRepairTask GetRepairTaskFactory(RepairTaskType taskType)
         {
+            switch (taskType)
+            {
+                case RepairTaskType.RemoveRegistryValue:
+                case RepairTaskType.RemoveRegistrySubkey:
+                case RepairTaskType.CreateOrUpdateRegistry:
+                    return new RegistryRepairTask(taskType);
+                case RepairTaskType.CollectLogs:
+                case RepairTaskType.DeleteFile:
+                case RepairTaskType.RenameFile:
+                case RepairTaskType.DeleteFolder:
+                case RepairTaskType.RenameFolder:
+                    return new FileRepairTask(taskType);
+            }
             return null;
         }
         internal static void PerformRepairTasks()
