@@ -361,7 +361,16 @@ namespace TAInstaller
 
             try
             {
-                LogSHServiceStatus();
+                // Like the service monitor steps below, the status log is diagnostic only: where
+                // the services cannot be listed, the deployment goes on.
+                try
+                {
+                    LogSHServiceStatus();
+                }
+                catch (Exception shStatusException)
+                {
+                    Log.Error("Unable to log the SH service status. " + shStatusException.Message);
+                }
                 InstallServicesMonitor.KillChildProcessWithBadServcieStatus();
                 InstallServicesMonitor.DetectServicesMarkedForDeletion();
                 SetProductCodes();
