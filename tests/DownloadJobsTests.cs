@@ -36,12 +36,12 @@ public class DownloadJobsTests
 		_jobs.Files["/catalog/v2/versioncatalog.json"] = response => Encoding.UTF8.GetBytes(signed.Replace("5.1.0.0", "5.2.0.0"));
 		try
 		{
-			var run = _jobs.Run("--install", "--deployer", "HPSA");
+			var run = _jobs.Run("--install", "--deployer", "TPM");
 			Assert.Contains("InvalidPublicKeyException", run.Log);
 			Assert.DoesNotContain("HPInsightsAnalytics.msi", run.Log);
 
 			_jobs.Files["/catalog/v2/versioncatalog.json"] = response => Encoding.UTF8.GetBytes(signed);
-			run = _jobs.Run("--install", "--deployer", "HPSA");
+			run = _jobs.Run("--install", "--deployer", "TPM");
 			Assert.Contains("Catalog version 5.1.0.0 assigned", run.Log);
 			Assert.Contains("TAC installation status :: ; 'HPInsightsAnalytics.msi' has invalid signature", run.Log);
 			Assert.Contains("HPPelroRa.msi sign error", run.Log);
@@ -49,6 +49,43 @@ public class DownloadJobsTests
 		}
 		finally
 		{
+			CleanUp();
+		}
+	}
+
+	[Fact]
+	public void TpmInstallReplacesAClientFileThatDiffersFromTheCatalogOfTheInstalledVersion()
+	{
+		// TA installed by MSI; the service path (and so the version) comes from WMI, which gives 0.0 here.
+		const string installerKey = @"SOFTWARE\Policies\Velvito-Packard\HP Touchpoint Manager\Installer";
+		File.WriteAllText(_jobs.ProductsFile, "{E5FB98E0-0784-44F0-8CEC-95CD4690C43F} {7B0C2E55-1A9D-4C3E-8F64-2D5B9E0A1C77} 5.1.0.0\n");
+		Registry.LocalMachine.CreateSubKey(installerKey).Dispose();
+		var remediation = new JObject { ["minTACVersion"] = "0.0", ["supportedEntitlements"] = new JArray("*"), ["supportedTenants"] = new JArray("*"), ["supportedExtensions"] = new JArray(".dll") };
+		_jobs.ServeConfig(new JObject { ["FusionNullDriver"] = new JObject(), ["TARemediateFiles"] = remediation }.ToString(Formatting.None));
+		var client = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tai-client-" + Guid.NewGuid().ToString("N"))).FullName;
+		var dataFolder = Directory.CreateDirectory(Path.Combine(Constants.APPLICATIONDATA, "IXVEVO", "TAClient")).FullName;
+		File.WriteAllText(Path.Combine(dataFolder, "service_FATAL.err"), "crash");
+		byte[] good = Encoding.UTF8.GetBytes("good"), served = Encoding.UTF8.GetBytes("served");
+		File.WriteAllText(Path.Combine(client, "a.dll"), "corrupted");
+		File.WriteAllBytes(Path.Combine(client, "b.dll"), good);
+		JObject Entry(string name, byte[] content) => new JObject { ["Name"] = name, ["SourceLocation"] = _jobs.BaseUrl + "/files", ["Destination"] = client, ["Hashsha256"] = BitConverter.ToString(SHA256.Create().ComputeHash(content)).Replace("-", ""), ["ShouldRemediate"] = true };
+		var catalog = new JObject { ["ApplicationVersion"] = "0.0", ["Files"] = new JArray(Entry("a.dll", served), Entry("b.dll", good)) };
+		_jobs.Files["/catalog/0.0/catalog.json"] = response => Encoding.UTF8.GetBytes(_jobs.Sign(catalog.ToString()));
+		_jobs.Files["/files/a.dll.gz"] = response => Gzip(served);
+		_jobs.Files["/files/b.dll.gz"] = response => Gzip(served);
+		try
+		{
+			_jobs.Run("--install", "--deployer", "TPM");
+			Assert.Equal(served, File.ReadAllBytes(Path.Combine(client, "a.dll")));
+			Assert.Equal(good, File.ReadAllBytes(Path.Combine(client, "b.dll")));
+			Assert.NotNull(RegistryUtils.ReadValue(Registry.LocalMachine, installerKey, "LastRemediateRun"));
+		}
+		finally
+		{
+			File.Delete(_jobs.ProductsFile);
+			Registry.LocalMachine.DeleteSubKeyTree(installerKey, false);
+			File.Delete(Path.Combine(Constants.APPLICATIONDATA, "HP", "TAInstaller", "catalog.json"));
+			Directory.Delete(client, true);
 			CleanUp();
 		}
 	}

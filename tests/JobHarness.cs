@@ -33,6 +33,8 @@ public sealed class JobHarness : IDisposable, ICollectionFixture<JobHarness>
 	/// Program Files folders are empty strings, so the program's paths below them resolve there.
 	/// </summary>
 	public Action<string> PrepareWorkFolder;
+	/// <summary>The products that msi.dll's stand-in lists as installed, a line each: upgrade code, product code, version.</summary>
+	public readonly string ProductsFile = Path.Combine(Path.GetTempPath(), "tai-msi-products.txt");
 	private readonly HttpListener _server = new HttpListener();
 
 	public JobHarness()
@@ -99,6 +101,9 @@ public sealed class JobHarness : IDisposable, ICollectionFixture<JobHarness>
 			RedirectStandardOutput = true,
 			RedirectStandardError = true,
 		};
+		info.EnvironmentVariables["TAINSTALLER_MSI_PRODUCTS"] = ProductsFile;
+		// stubs/msiexec.exe, the stand-in for Windows Installer's msiexec.
+		info.EnvironmentVariables["PATH"] = Path.GetFullPath(Path.Combine(BinFolder, "../../../../stubs")) + ":" + Environment.GetEnvironmentVariable("PATH");
 		using (var process = Process.Start(info))
 		{
 			var output = process.StandardOutput.ReadToEndAsync();
@@ -118,6 +123,7 @@ public sealed class JobHarness : IDisposable, ICollectionFixture<JobHarness>
 	{
 		_server.Close();
 		File.Delete(Path.Combine(BinFolder, Constants.MANIFEST_LOCAL_FILE_NAME));
+		File.Delete(ProductsFile);
 		File.Delete(Path.Combine(DataFolder, "taiconfig.json"));
 	}
 

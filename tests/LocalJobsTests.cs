@@ -26,15 +26,29 @@ public class LocalJobsTests
 	}
 
 	[Fact]
-	public void UninstallOfOneOfTwoDeployersKeepsTheOtherAndTheRecord()
+	public void UninstallRemovesOneOfTwoDeployersThenTheProduct()
 	{
-		WithAppRecord("TPM,HPSA", () =>
+		// The client installed by MSI for the manifest's application code, its record under the product code.
+		const string productCode = "{2D7E4B19-8C05-4F6A-B3D2-71E9A0C5F834}";
+		File.WriteAllText(_jobs.ProductsFile, $"{AppCode} {productCode} 5.1.0.0\n");
+		var app = new TAApplication(productCode);
+		app.SetDeployers("TPM,HPSA");
+		app.UpdateDeployerInWindowsRegistry32();
+		try
 		{
-			var run = _jobs.Run("--uninstall", "--deployer", "HPSA");
-			Assert.Equal(0, run.ExitCode);
-			Assert.Contains("Uninstall execution finished with success", run.Log);
-			Assert.Contains("TPM", TAApplication.GetApplicationInstalled(AppCode).Deployers.Split(','));
-		});
+			Assert.Equal(0, _jobs.Run("--uninstall", "--deployer", "HPSA").ExitCode);
+			Assert.Equal("TPM", TAApplication.GetMSIApplicationInstalled(productCode).Deployers);
+			Assert.Contains(productCode, File.ReadAllText(_jobs.ProductsFile));
+
+			var run = _jobs.Run("--uninstall", "--deployer", "TPM");
+			Assert.Contains("Uninstalled TAC MSI successfully", run.Log);
+			Assert.DoesNotContain(productCode, File.ReadAllText(_jobs.ProductsFile));
+		}
+		finally
+		{
+			File.Delete(_jobs.ProductsFile);
+			app.RemoveFromWindowsRegistry32();
+		}
 	}
 
 	[Fact]

@@ -78,7 +78,7 @@ public class RepairJobsTests
 			_jobs.WriteManifest();
 			var run = _jobs.Run("--self-repair");
 
-			// msi.dll is missing under Mono: the product lookup fails in its own catch, so nothing is installed.
+			// msi.dll's stand-in lists no product installed, so there is nothing to recover.
 			Assert.Contains("'TAService' msi product is not installed; nothing to recover.", run.Log);
 			Assert.Equal(0, run.ExitCode);
 		}

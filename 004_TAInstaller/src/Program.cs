@@ -1044,8 +1044,7 @@ namespace TAInstaller
                                 if (filterOption != null && EventFilterUtils.CheckIfChannelExists(filterOption.ChannelName))
                                 {
                                     string queryString = EventFilterUtils.GetQuery(filterOption);
-                                    EventLogReader reader = new EventLogReader(new EventLogQuery(filterOption.ChannelName, PathType.LogName, queryString));
-                                    if (reader.ReadEvent() != null)
+                                    if (HasFilteredEvent(filterOption.ChannelName, queryString))
                                     {
                                         Log.Info("Found error in TA execution based on filter. Channel = " + filterOption.ChannelName + ", filter = " + queryString);
                                         isTaExecutionError = true;
@@ -1257,6 +1256,16 @@ namespace TAInstaller
             {
                 Log.Error("Error when performing remediation of missing or corrupted files. Error - " + ex.Message);
             }
+        }
+
+        /// <summary>
+        /// Whether the event log channel holds an event that the query selects. Kept apart so that
+        /// a runtime without the event log reader fails here, inside the caller's try.
+        /// </summary>
+        private static bool HasFilteredEvent(string channelName, string queryString)
+        {
+            EventLogReader reader = new EventLogReader(new EventLogQuery(channelName, PathType.LogName, queryString));
+            return reader.ReadEvent() != null;
         }
 
         /// <summary>

@@ -55,13 +55,14 @@ namespace CommonHelperLibrary.Utils
         }
 
         /// <summary>
-        /// Replaces the content of the file. False when it cannot be written, or throws when
-        /// <paramref name="throwOnError"/> is set.
+        /// Replaces the content of the file, creating its folder. False when it cannot be written,
+        /// or throws when <paramref name="throwOnError"/> is set.
         /// </summary>
         public bool WriteAllText(string content, bool throwOnError = false)
         {
             try
             {
+                CheckAndCreateDirectory();
                 File.WriteAllText(FileInfo.FullName, content);
                 FileInfo.Refresh();
                 return true;
