@@ -72,5 +72,44 @@ namespace TAInstaller
         /// </summary>
         [DllImport("Msi.dll", CharSet = CharSet.Unicode)]
         internal static extern INSTALLSTATE MsiQueryProductState(string lpProductCode);
+
+        /// <summary>
+        /// Verifies a file's signature with the action given; 0 when it is trusted.
+        /// </summary>
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        internal static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid actionId, WinTrustData data);
+
+        /// <summary>
+        /// WINTRUST_FILE_INFO: the file to verify, by path.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        internal sealed class WinTrustFileInfo
+        {
+            public int cbStruct = Marshal.SizeOf(typeof(WinTrustFileInfo));
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        /// <summary>
+        /// WINTRUST_DATA for one file (pFile, a WINTRUST_FILE_INFO): no UI, no revocation check.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
+        internal sealed class WinTrustData
+        {
+            public int cbStruct = Marshal.SizeOf(typeof(WinTrustData));
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public int dwUIChoice = 2; // WTD_UI_NONE
+            public int fdwRevocationChecks; // WTD_REVOKE_NONE
+            public int dwUnionChoice = 1; // WTD_CHOICE_FILE
+            public IntPtr pFile;
+            public int dwStateAction; // WTD_STATEACTION_IGNORE
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public int dwProvFlags;
+            public int dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
     }
 }

@@ -1,28 +1,34 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
 namespace TAInstaller.Util
 {
     /// <summary>
-    /// Authenticode checks in managed code, so they also run where WinVerifyTrust is missing.
+    /// Authenticode checks: PE images in managed code, so they also run where WinVerifyTrust is
+    /// missing; other files (MSI packages) through WinVerifyTrust.
     /// </summary>
     public static class SecurityUtils
     {
         private const string SpcIndirectDataOid = "1.3.6.1.4.1.311.2.1.4";
+        private static readonly Guid GenericVerifyV2 = new Guid("00AAC56B-CD44-11D0-8CC2-00C04FC295EE");
 
         /// <summary>
-        /// True when file is a PE image whose Authenticode signature (PKCS#7 SignedData in the
-        /// certificate table) verifies, whose signed image digest equals the digest of the file,
-        /// and whose signer's public key matches publicKeySha512: the Base64 SHA-512 digest of the
-        /// raw public key, i.e. the content of the certificate's subjectPublicKey bit string as
-        /// <see cref="System.Security.Cryptography.X509Certificates.X509Certificate.GetPublicKey"/>
-        /// returns it. The certificate chain is not built: the pinned key is the trust anchor.
-        /// Unsigned files, broken signatures, other signers and files that are not PE images (MSI
-        /// packages among them) give false.
+        /// True when the file's Authenticode signature verifies and its signer's public key matches
+        /// publicKeySha512: the Base64 SHA-512 digest of the raw public key, i.e. the content of the
+        /// certificate's subjectPublicKey bit string as <see cref="X509Certificate.GetPublicKey"/>
+        /// returns it. For a PE image the signature (PKCS#7 SignedData in the certificate table) is
+        /// checked here and its signed image digest must equal the digest of the file; the
+        /// certificate chain is not built, the pinned key is the trust anchor. Any other file (an
+        /// MSI package) is verified by Windows' WinVerifyTrust (WINTRUST_ACTION_GENERIC_VERIFY_V2),
+        /// and its signer is read with <see cref="X509Certificate.CreateFromSignedFile"/>; where
+        /// wintrust.dll is missing the file is refused. Unsigned files, broken signatures and other
+        /// signers give false.
         /// </summary>
         public static bool VerifyFileSignature(FileInfo file, string publicKeySha512)
         {
@@ -31,8 +37,12 @@ namespace TAInstaller.Util
                 byte[] image = File.ReadAllBytes(file.FullName);
                 if (image.Length < 0x40 || image[0] != 'M' || image[1] != 'Z' || BitConverter.ToUInt32(image, BitConverter.ToInt32(image, 0x3C)) != 0x4550)
                 {
-                    Log.Warning("'{0}' is not a PE image; its signature cannot be verified.", file.FullName);
-                    return false;
+                    if (!IsTrustedByWindows(file))
+                    {
+                        Log.Warning("'{0}' is not a PE image and Windows does not trust its signature.", file.FullName);
+                        return false;
+                    }
+                    return IsSignedBy(file, X509Certificate.CreateFromSignedFile(file.FullName), publicKeySha512);
                 }
                 int optionalHeader = BitConverter.ToInt32(image, 0x3C) + 24;
                 int checksum = optionalHeader + 64;
@@ -84,21 +94,43 @@ namespace TAInstaller.Util
                     }
                 }
 
-                using (var sha512 = SHA512.Create())
-                {
-                    string signerKey = Convert.ToBase64String(sha512.ComputeHash(signedCms.SignerInfos[0].Certificate.GetPublicKey()));
-                    if (signerKey != publicKeySha512)
-                    {
-                        Log.Warning("'{0}' is signed by '{1}', not by the expected key.", file.FullName, signedCms.SignerInfos[0].Certificate.Subject);
-                        return false;
-                    }
-                }
-                return true;
+                return IsSignedBy(file, signedCms.SignerInfos[0].Certificate, publicKeySha512);
             }
             catch (Exception ex)
             {
                 Log.Warning("Signature of '" + file?.FullName + "' could not be verified.", ex);
                 return false;
+            }
+        }
+
+        private static bool IsSignedBy(FileInfo file, X509Certificate signer, string publicKeySha512)
+        {
+            using (var sha512 = SHA512.Create())
+            {
+                if (Convert.ToBase64String(sha512.ComputeHash(signer.GetPublicKey())) != publicKeySha512)
+                {
+                    Log.Warning("'{0}' is signed by '{1}', not by the expected key.", file.FullName, signer.Subject);
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Whether WinVerifyTrust accepts the file's signature and content.
+        /// </summary>
+        private static bool IsTrustedByWindows(FileInfo file)
+        {
+            IntPtr fileInfo = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NativeMethods.WinTrustFileInfo)));
+            Marshal.StructureToPtr(new NativeMethods.WinTrustFileInfo { pcwszFilePath = file.FullName }, fileInfo, false);
+            try
+            {
+                return NativeMethods.WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, new NativeMethods.WinTrustData { pFile = fileInfo }) == NativeMethods.NoError;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(fileInfo, typeof(NativeMethods.WinTrustFileInfo));
+                Marshal.FreeHGlobal(fileInfo);
             }
         }
 
