@@ -61,7 +61,7 @@ public class DownloadJobsTests
 		File.WriteAllText(_jobs.ProductsFile, "{E5FB98E0-0784-44F0-8CEC-95CD4690C43F} {7B0C2E55-1A9D-4C3E-8F64-2D5B9E0A1C77} 5.1.0.0\n");
 		Registry.LocalMachine.CreateSubKey(installerKey).Dispose();
 		var remediation = new JObject { ["minTACVersion"] = "0.0", ["supportedEntitlements"] = new JArray("*"), ["supportedTenants"] = new JArray("*"), ["supportedExtensions"] = new JArray(".dll") };
-		_jobs.ServeConfig(new JObject { ["FusionNullDriver"] = new JObject(), ["TARemediateFiles"] = remediation }.ToString(Formatting.None));
+		ServeInstall(new JObject { ["TARemediateFiles"] = remediation });
 		var client = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tai-client-" + Guid.NewGuid().ToString("N"))).FullName;
 		var dataFolder = Directory.CreateDirectory(Path.Combine(Constants.APPLICATIONDATA, "IXVEVO", "TAClient")).FullName;
 		File.WriteAllText(Path.Combine(dataFolder, "service_FATAL.err"), "crash");
@@ -69,15 +69,19 @@ public class DownloadJobsTests
 		File.WriteAllText(Path.Combine(client, "a.dll"), "corrupted");
 		File.WriteAllBytes(Path.Combine(client, "b.dll"), good);
 		JObject Entry(string name, byte[] content) => new JObject { ["Name"] = name, ["SourceLocation"] = _jobs.BaseUrl + "/files", ["Destination"] = client, ["Hashsha256"] = BitConverter.ToString(SHA256.Create().ComputeHash(content)).Replace("-", ""), ["ShouldRemediate"] = true };
-		var catalog = new JObject { ["ApplicationVersion"] = "0.0", ["Files"] = new JArray(Entry("a.dll", served), Entry("b.dll", good)) };
+		var catalog = new JObject { ["ApplicationVersion"] = "0.0", ["Files"] = new JArray(Entry("a.dll", served), Entry("b.dll", good), Entry("c.dll", served)) };
 		_jobs.Files["/catalog/0.0/catalog.json"] = response => Encoding.UTF8.GetBytes(_jobs.Sign(catalog.ToString()));
 		_jobs.Files["/files/a.dll.gz"] = response => Gzip(served);
 		_jobs.Files["/files/b.dll.gz"] = response => Gzip(served);
+		_jobs.Files["/files/c.dll.gz"] = response => Gzip(served);
 		try
 		{
-			_jobs.Run("--install", "--deployer", "TPM");
+			var run = _jobs.Run("--install", "--deployer", "TPM");
 			Assert.Equal(served, File.ReadAllBytes(Path.Combine(client, "a.dll")));
 			Assert.Equal(good, File.ReadAllBytes(Path.Combine(client, "b.dll")));
+			Assert.Equal(served, File.ReadAllBytes(Path.Combine(client, "c.dll")));
+			// Each download of the repair is closed, so the install's next request to that server gets through.
+			Assert.Contains("Catalog version 5.1.0.0 assigned", run.Log);
 			Assert.NotNull(RegistryUtils.ReadValue(Registry.LocalMachine, installerKey, "LastRemediateRun"));
 		}
 		finally

@@ -1276,9 +1276,10 @@ namespace TAInstaller
             byte[] webResponseBytes =null;
             try
             {
+                using (var stream = webResponse.GetResponseStream())
                 using (var ms = new MemoryStream())
                 {
-                    webResponse.GetResponseStream().CopyTo(ms);
+                    stream.CopyTo(ms);
                     webResponseBytes = ms.ToArray();
                 }
             }
