@@ -50,7 +50,7 @@ namespace ChashCommon
                 {
                     _validator.SetLastException(new ParameterStoreException("Validation failed."));
                 }
-                else
+                else if (!(_payload is null))
                 {
                     _orchestartor = new ExecutionOrchestrator(_payload);
                 }
@@ -61,7 +61,7 @@ namespace ChashCommon
             }
             catch (ExecutorException ee)
             {
-                _orchestartor.SetLastException(ee);
+                _validator?.SetLastException(ee);
             }
             catch (Exception e)
             {
