@@ -193,7 +193,7 @@ namespace TordeTec
                 RadioButton radioButton = ((TextBox)sender).Tag as RadioButton;
                 MetadataStruct metadata = (MetadataStruct)radioButton.Tag;
                 // The limit is promptSize - 1 characters; at promptSize or more the error shows
-                // and one character is cut.
+                // and the excess characters are cut.
                 int promptSize = (int)(Resources["DialogSizeSelect"] ?? 129);
 
                 // Remove validation
@@ -218,10 +218,11 @@ namespace TordeTec
                 if (metadata.inputEdit.Text.Length >= promptSize)
                 {
                     int caret = metadata.inputEdit.SelectionStart;
-                    // Removes the character just before the caret, which is the one just typed, so
-                    // text pasted into the middle is cut where it was added.
-                    metadata.inputEdit.Text = metadata.inputEdit.Text.Substring(0, caret - 1) + metadata.inputEdit.Text.Substring(caret);
-                    metadata.inputEdit.SelectionStart = caret - 1;
+                    int cut = metadata.inputEdit.Text.Length - promptSize + 1;
+                    // Removes the excess characters just before the caret, which are the ones just
+                    // added, so text pasted into the middle is cut where it was added.
+                    metadata.inputEdit.Text = metadata.inputEdit.Text.Substring(0, caret - cut) + metadata.inputEdit.Text.Substring(caret);
+                    metadata.inputEdit.SelectionStart = caret - cut;
 
                     // Refresh
                     metadata.promptText.Text = Resource.VeneerTextErrorMax.ToString() + " " + (promptSize - 1).ToString();
@@ -339,11 +340,12 @@ namespace TordeTec
                 metadata.prompt.Visibility = (metadata.inputEdit.Text.Length < promptSize ? Visibility.Collapsed : Visibility.Visible);
 
                 // Move back caret within limit
-                if (metadata.inputEdit.Text.Length == promptSize)
+                if (metadata.inputEdit.Text.Length >= promptSize)
                 {
                     int caret = metadata.inputEdit.SelectionStart;
-                    metadata.inputEdit.Text = metadata.inputEdit.Text.Substring(0, caret - 1) + metadata.inputEdit.Text.Substring(caret);
-                    metadata.inputEdit.SelectionStart = caret - 1;
+                    int cut = metadata.inputEdit.Text.Length - promptSize + 1;
+                    metadata.inputEdit.Text = metadata.inputEdit.Text.Substring(0, caret - cut) + metadata.inputEdit.Text.Substring(caret);
+                    metadata.inputEdit.SelectionStart = caret - cut;
 
                     // Refresh
                     metadata.promptText.Text = Resource.VeneerTextErrorMax.ToString() + " " + (promptSize - 1).ToString();
