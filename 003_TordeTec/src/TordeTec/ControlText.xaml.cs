@@ -54,10 +54,14 @@ namespace TordeTec {
                     UpdateAccessibility();
                     if (AnswerPrompt.Visibility != Visibility.Collapsed) {
                         var i = AnswerText.SelectionStart;
-                        // Drops the character just before the caret, the one just typed, to pull
-                        // the length back under s.
-                        AnswerText.Text = AnswerText.Text.Substring(0, i - 1) + AnswerText.Text.Substring(i);
-                        AnswerText.SelectionStart = i - 1;
+                        // Drops the characters just before the caret, the ones just typed, to pull
+                        // the length back under s; any remaining excess is cut from the end.
+                        int excess = AnswerText.Text.Length - (s - 1);
+                        int cut = System.Math.Min(excess, i);
+                        string trimmed = AnswerText.Text.Substring(0, i - cut) + AnswerText.Text.Substring(i);
+                        if (trimmed.Length > s - 1) trimmed = trimmed.Substring(0, s - 1);
+                        AnswerText.Text = trimmed;
+                        AnswerText.SelectionStart = System.Math.Min(i - cut, trimmed.Length);
                         AnswerSize.Text = Resource.VeneerTextErrorMax.ToString() + " " + (s - 1).ToString();
                     }
                 }
