@@ -47,6 +47,10 @@ namespace TAInstaller.CatalogManager.AbstractClasses
                 folder.Delete(true);
                 associatedDirDeleted = true;
             }
+            catch (DirectoryNotFoundException)
+            {
+                Log.Info("Catalog Folder " + associatedDir + " Deletion Failed. Folder not found");
+            }
             catch (IOException)
             {
                 Log.Info("Catalog Folder " + associatedDir + " Deletion Failed. One or more file is locked");
