@@ -210,6 +210,15 @@ public class DownloadJobsTests
 			var copied = Directory.GetFiles(destination, "a.txt", SearchOption.AllDirectories);
 			Assert.Equal(Path.Combine(destination, "1.0"), Path.GetDirectoryName(Path.GetDirectoryName(Assert.Single(copied))));
 			Assert.StartsWith("1.0", RegistryUtils.ReadValue(Registry.LocalMachine, Constants.HP_PelroRaUpdater_REG_PATH, Path.GetFileName(destination)));
+
+			// A non-deletable library syncs into its existing destination; a folder that is new in
+			// the cache comes with its own folders.
+			library["Type"] = 1;
+			Cache(Path.Combine(_jobs.DataFolder, "taiconfig.json"), new JObject { ["config"] = config, ["hash"] = "h" });
+			Directory.CreateDirectory(Path.Combine(Constants.CATALOG_Temp_PATH, "DiagLib", "sub", "deep"));
+			File.WriteAllText(Path.Combine(Constants.CATALOG_Temp_PATH, "DiagLib", "sub", "deep", "b.txt"), "b");
+			Assert.Equal(0, _jobs.Run("--sync-ccd-only").ExitCode);
+			Assert.Equal("b", File.ReadAllText(Path.Combine(destination, "sub", "deep", "b.txt")));
 		}
 		finally
 		{

@@ -772,9 +772,9 @@ namespace TAInstaller.CatalogManager.AbstractClasses
 
                 foreach (var fileCopy in FilesToCopyToDest)
                 {
-                    if (!fileCopy.Item1.Directory.Exists)
+                    if (!Directory.Exists(Path.GetDirectoryName(fileCopy.Item2)))
                     {
-                        fileCopy.Item1.Directory.Create();
+                        Directory.CreateDirectory(Path.GetDirectoryName(fileCopy.Item2));
                     }
                     fileCopy.Item1.CopyTo(fileCopy.Item2, true);
                 }
@@ -797,7 +797,7 @@ namespace TAInstaller.CatalogManager.AbstractClasses
             {
                 foreach (var item in SourceDir.GetFiles("*", SearchOption.AllDirectories))
                 {
-                    FilesToCopyToDest.Add(new Tuple<FileInfo, string>(item, Path.Combine(DestDir.FullName, item.Name)));
+                    FilesToCopyToDest.Add(new Tuple<FileInfo, string>(item, Path.Combine(DestDir.FullName, item.FullName.Substring(SourceDir.FullName.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))));
                 }
                 return;
             }
