@@ -60,7 +60,6 @@ namespace TAInstaller.CatalogManager.Models
         {
             var hashCode = -643147747;
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(this.FileName);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(this.DownloadLocation);
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(this.FileHash);
             return hashCode;
         }
