@@ -108,8 +108,8 @@ namespace TAInstaller.CatalogManager.Models
                 // Enum resolution needs the concrete EnumConditionals objects made above, so this
                 // step must run after the type switch.
                 ResolveEnumConditionals(catalog);
-                // Catalog.Dependencies is not null-checked. A catalog without dependencies throws
-                // here, and the catch below only logs it.
+                // A catalog without dependencies, or a dependency without related files, is left
+                // as it is.
                 ResolveDependacy(catalog);
 
             }
@@ -131,9 +131,9 @@ namespace TAInstaller.CatalogManager.Models
         /// </summary>
         private void ResolveDependacy(ExternalCatalog catalog)
         {
-            foreach (var dependancy in catalog.Dependencies)
+            foreach (var dependancy in catalog.Dependencies ?? new List<Dependencies>())
             {
-                if (dependancy.RelatedFiles.Contains("*"))
+                if (dependancy.RelatedFiles?.Contains("*") == true)
                 {
                     dependancy.RelatedFiles =
                         new List<string>(catalog.Files.Select(x => x.FileName));
@@ -152,12 +152,12 @@ namespace TAInstaller.CatalogManager.Models
             {
                 // The maps are copied first, because Map is cleared and rebuilt while they are
                 // iterated.
-                var listOfMaps = new List<MapCondition>(enumCond.Map);
+                var listOfMaps = new List<MapCondition>(enumCond.Map ?? Enumerable.Empty<MapCondition>());
                 var blacklist = CommonUtil.ResolveBinary(enumCond.Blacklist?.FirstOrDefault()?.ToString(), enumCond.EnumMap);
                 var whitelist = CommonUtil.ResolveBinary(enumCond.Whitelist?.FirstOrDefault()?.ToString(), enumCond.EnumMap);
                 enumCond.Blacklist = blacklist;
                 enumCond.Whitelist = whitelist;
-                enumCond.Map.Clear();
+                enumCond.Map?.Clear();
                 listOfMaps.ForEach(map =>
                 {
                     var blacklist12 = CommonUtil.ResolveBinary(map.Blacklist?.FirstOrDefault()?.ToString(), enumCond.EnumMap);
