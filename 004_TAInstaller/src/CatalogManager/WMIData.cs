@@ -55,14 +55,16 @@ namespace TAInstaller.CatalogManager
                                     // other types are skipped.
                                     if(property.Type == CimType.String)
                                     {
-                                        // An existing entry is replaced only when it holds an
-                                        // empty string or empty string list; a null value matches
-                                        // no case and is kept.
+                                        // An existing entry is replaced only when it holds null,
+                                        // an empty string or an empty string list.
                                         if (WmiData.ContainsKey(property.Name))
                                         {
                                             // If the property is a string property
                                             switch (WmiData[property.Name])
                                             {
+                                                case null:
+                                                    WmiData[property.Name] = property.Value;
+                                                    break;
                                                 case string str when string.IsNullOrEmpty(str):
                                                     WmiData[property.Name] = property.Value;
                                                     break;
