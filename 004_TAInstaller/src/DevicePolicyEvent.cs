@@ -829,7 +829,7 @@ namespace TAInstaller
                                     persitedPolicyObj.isTMVersionPolicyModified = true;
                                     _is_policyupdated = true;
                                 }
-                                Version persistedTMPolicyVersion = new Version(persistedRingPolicy.TMVersion);
+                                Version persistedTMPolicyVersion = Version.TryParse(persistedRingPolicy.TMVersion, out Version parsedTMVersion) ? parsedTMVersion : new Version();
                                 if (new Version(rd.getRingPolicyDAASVersion()) > persistedTMPolicyVersion)
                                 {
                                     persitedPolicyObj.isTMVersionPolicyModified = true;
@@ -844,7 +844,7 @@ namespace TAInstaller
                                     persitedPolicyObj.isTAVersionPolicyModified = true;
                                     _is_policyupdated = true;
                                 }
-                                Version persistedTAPolicyVersion = new Version(persistedRingPolicy.TAVersion);
+                                Version persistedTAPolicyVersion = Version.TryParse(persistedRingPolicy.TAVersion, out Version parsedTAVersion) ? parsedTAVersion : new Version();
 
                                 if (new Version(rd.getRingPolicyTAVersion()) > persistedTAPolicyVersion)
                                 {
