@@ -28,10 +28,12 @@ namespace TAInstaller
             }
             catch (IOException Err)
             {
-                // Any other IOException falls through to the move back below, even though the
-                // first move failed.
+                // Any other IOException means the first move failed, so there is nothing to
+                // move back.
                 if(Err?.Message?.Contains("Access to the path") == true)
                     return true;
+                Log.Debug($"Error hile checking if directory locked. Reason:{Err}");
+                return false;
             }
             catch(Exception ex)
             {
