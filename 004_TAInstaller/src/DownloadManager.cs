@@ -1226,10 +1226,10 @@ namespace TAInstaller
                 {
                     if (ex.InnerException is AuthenticationException)
                     {
-                        // Only the exact validation message counts as a certificate failure, so
-                        // any other AuthenticationException is not treated as a pinning problem
-                        // and is not retried.
-                        if (ex.InnerException.Message.Equals(ValidationExceptionMessage))
+                        // Only a certificate validation failure (the validation message or a trust
+                        // failure status) counts, so any other AuthenticationException is not
+                        // treated as a pinning problem and is not retried.
+                        if (ex.InnerException.Message.Equals(ValidationExceptionMessage) || ((WebException)ex).Status == WebExceptionStatus.TrustFailure)
                         {
                             bResult = true;
                         }
