@@ -129,7 +129,7 @@ namespace TAInstaller.Helpers
                             // Cleanup runs only when the installed version is at or below the
                             // configured one, e.g. installed 2.0 with TACVersion 2.1 runs, 2.2
                             // skips.
-                            if (_installedVersion <= TACVersion)
+                            if (PadVersion(_installedVersion) <= PadVersion(TACVersion))
                             {
                                 var fFilters = GetFileName();
                                 // Must be assigned before the start and end getters, which read
@@ -159,6 +159,14 @@ namespace TAInstaller.Helpers
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// Treats undefined build and revision parts as 0, so "2.1" and "2.1.0" compare equal.
+        /// </summary>
+        protected static Version PadVersion(Version v)
+        {
+            return v == null ? null : new Version(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
         }
 
         private List<string> conditions = null;

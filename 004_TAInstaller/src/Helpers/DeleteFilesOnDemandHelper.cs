@@ -70,11 +70,11 @@ namespace TAInstaller.Helpers
             {
                 Version ApplicationVersion = GetApplicationVersion();
 
-                if (ApplicationVersion > _installedVersion)
+                if (PadVersion(ApplicationVersion) > PadVersion(_installedVersion))
                 {
                     result = DateTime.Now.AddDays(1);
                 }
-                else if (ApplicationVersion == _installedVersion)
+                else if (PadVersion(ApplicationVersion) == PadVersion(_installedVersion))
                 {
                     if (DateTime.TryParseExact(_installedApp.InstallDate, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal, out var parsedDate))
                     {
