@@ -384,7 +384,7 @@ namespace TAInstaller.Helpers
                     break;
 
                 case ValidationStrategy.ValidateThumbprint:
-                    string thumbprint = certificate.Thumbprint;
+                    dataToVerify = certificate.GetCertHash();
                     break;
             }
 
