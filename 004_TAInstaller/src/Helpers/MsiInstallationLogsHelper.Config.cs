@@ -176,10 +176,9 @@ namespace TAInstaller.Helpers
                             }
                         }
 
-                        // With no special folder found, foldername is empty and string.Replace
-                        // throws on an empty search value; the catch below then clears the path
-                        // and returns an empty command.
-                        cmd.Append(@"""" + part.Replace(foldername, foldervalue)
+                        // With no special folder found, foldername is empty and the token is
+                        // left without folder expansion.
+                        cmd.Append(@"""" + (string.IsNullOrEmpty(foldername) ? part : part.Replace(foldername, foldervalue))
                             .Replace("%AppType%", appType.ToString())
                             .Replace("%Guid%", Guid.NewGuid().ToString())
                             .Replace("%DateTime%", DateTime.Now.ToString("yyyyMMdd"))
@@ -341,11 +340,15 @@ namespace TAInstaller.Helpers
                 {
                     return string.Empty;
                 }
-                // Same rule as the command builder: the second space-separated token is the log
-                // path. Quotes are stripped, and a missing parent folder is created so the
-                // installer can write there.
-                var output = (input.Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries)
-                    .ElementAtOrDefault(1) ?? string.Empty)
+                // Same rule as the command builder: the second token is the log path, read whole
+                // up to its closing quote when quoted. Quotes are stripped, and a missing parent
+                // folder is created so the installer can write there.
+                var rest = input.Trim();
+                rest = rest.IndexOf(' ') < 0 ? string.Empty : rest.Substring(rest.IndexOf(' ')).TrimStart();
+                var output = (rest.StartsWith("\"")
+                    ? rest.Substring(1).Split('"')[0]
+                    : rest.Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries)
+                        .ElementAtOrDefault(0) ?? string.Empty)
                     .Replace("\"", "");
 
                 if (string.IsNullOrEmpty(output))
