@@ -14,6 +14,7 @@ namespace TAInstaller.Helpers
         private readonly string _forwardArgs;
         private readonly VersionManager _versionManager;
         private readonly bool _infUninstall;
+        private bool _silent;
 
         public UninstallHelper(VersionManager versionManager, string deployerName, string forwardArguments, bool InfUninstall = false)
         {
@@ -26,6 +27,7 @@ namespace TAInstaller.Helpers
         public void SilentUninstall()
         {
             Log.Info("Uninstalling solution on quiet mode");
+            _silent = true;
             UninstallHandler();
         }
 
@@ -52,8 +54,8 @@ namespace TAInstaller.Helpers
         }
 
         /// <summary>
-        /// Failures are logged and not rethrown, so callers cannot tell a failed uninstall from a
-        /// successful one.
+        /// Failures are logged; in quiet mode they are rethrown so the caller can tell a failed
+        /// uninstall from a successful one.
         /// </summary>
         private void UninstallHandler()
         {
@@ -69,6 +71,10 @@ namespace TAInstaller.Helpers
                 Log.Error("Problem executing Uninstall.");
                 Log.Error(e.Message);
                 Log.Error("Uninstall was cancelled.");
+                if (_silent)
+                {
+                    throw;
+                }
             }
         }
     }
