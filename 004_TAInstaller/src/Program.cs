@@ -812,7 +812,7 @@ namespace TAInstaller
             }
             catch (Exception ex)
             {
-                if (lstArgs.Contains("--run"))
+                if (lstArgs.Contains("--run") && _versionManager != null)
                 {
                     _versionManager.RerunTACoreSpecialCase = true;
                 }
@@ -2945,10 +2945,10 @@ namespace TAInstaller
                             CreateComSuccessTAOutputFile(is_version);
                         }
                         //TA-installation-false-mid-version
-                        else if (is_version)// version request
+                        else // version and non-version requests
                         {
 
-                            if (installedTAPolicyResult.TAPolicyStatus == installTAResult.PolicyStatus
+                            if (is_version && installedTAPolicyResult.TAPolicyStatus == installTAResult.PolicyStatus
                                 && installedTAPolicyResult.TAVerExpDate
                                 == installTAResult.PolicyExpDate)
                             {
