@@ -388,6 +388,15 @@ namespace TAInstaller
                 Log.Error(msg);
                 isSuccess = false;
                 EventLogUtils.WriteEntryInEvents(msg,EventLogEntryType.Error,WindowsEventCodes.Config_Header_Update_Error,"HPTADiag",EventLogEntryType.Error,"HPTAClient");
+                try
+                {
+                    // Clear the cached value so the next run performs the header update again.
+                    GetLocalTAIConfigHeaderHash(out var headerCache);
+                    headerCache.FileInfo.Delete();
+                }
+                catch (Exception)
+                {
+                }
                
             }
 
@@ -425,8 +434,8 @@ namespace TAInstaller
                 Log.Debug("New Config Header Hash detected. Storing new hash to cache");
                 var encryptedHashString = CryptoUtils.EncryptString(lastModifiedDate);
 
-                // The new value is cached before the metastore update runs, so a failed update is
-                // not retried on the next run unless the value changes again.
+                // The new value is cached before the metastore update runs; if that update throws,
+                // the cache is cleared so the next run retries it.
                 fileInfoUtils.WriteAllText(encryptedHashString);                
 
             }
