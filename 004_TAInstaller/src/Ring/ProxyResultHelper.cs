@@ -385,6 +385,9 @@ namespace TAInstaller.Ring
                 pelroRaHashObj.TMCSorFNonRing = encodedDataObj.TMNonRingCSorFHashEncodeData;
                 pelroRaHashObj.TACSorFNonRing = encodedDataObj.TANonRingCSorFHashEncodeData;
                 pelroRaHashObj.TAI = encodedDataObj.inputTAIDataHashEncodeData;
+                pelroRaHashObj.PluginPkgISRing = encodedDataObj.PluginPkgRingISHashEncodeData;
+                pelroRaHashObj.PluginPkgSorFRing = encodedDataObj.PluginPkgRingCSorFHashEncodeData;
+                pelroRaHashObj.PluginPkgSorFNonRing = encodedDataObj.PluginPkgNonRingCSorFHashEncodeData;
             }
         }
     }
