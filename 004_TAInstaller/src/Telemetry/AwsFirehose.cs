@@ -17,12 +17,13 @@ namespace TAInstaller.Telemetry {
         public AwsFirehose(AwsCredentials credentials, string streamName) {
             _credentials = credentials;
             _streamName = streamName;
-            // Taken once at construction and reused by every Upload. This keeps the request
+            // Refreshed at the start of every Upload and shared within that request. This keeps the request
             // headers and the signature's date and scope equal.
             _requestDateTime = DateTime.UtcNow;
         }
 
         public bool Upload(string data) {
+            _requestDateTime = DateTime.UtcNow;
             // Record.Data goes out base64-encoded. This exact string is both hashed by the signer
             // and sent as the body, so the two must not diverge.
             string payload = JsonConvert.SerializeObject(new {
