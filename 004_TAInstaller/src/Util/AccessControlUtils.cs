@@ -19,8 +19,7 @@ namespace TAInstaller.Util
         }
 
         /// <summary>
-        /// Always returns false because isSuccess is never set; callers cannot use the result to
-        /// tell success from failure.
+        /// Returns true when the ACL pass completes without an exception, and false otherwise.
         /// </summary>
         public bool ApplyACLToFolder()
         {
@@ -61,6 +60,8 @@ namespace TAInstaller.Util
                     // only in this branch, so an owner change alone is not saved.
                     AddACLtoFolder(fileACL, directoryInfo);
                 }
+
+                isSuccess = true;
             }
             catch (FileNotFoundException fnfEx)
             {
@@ -81,9 +82,9 @@ namespace TAInstaller.Util
         private void AddACLtoFolder(FileSecurity fileACL, DirectoryInfo directoryInfo)
         {
             fileACL.AddAccessRule(new FileSystemAccessRule(_builtinAdministrators, FileSystemRights.FullControl, AccessControlType.Allow));
-            // Turns off inheritance but copies the inherited rules as explicit ones, so parent
-            // rules stay on the folder as direct entries.
-            fileACL.SetAccessRuleProtection(true, true);
+            // Turns off inheritance and drops the inherited rules, so parent rules do not stay
+            // on the folder.
+            fileACL.SetAccessRuleProtection(true, false);
             File.SetAccessControl(directoryInfo.FullName, fileACL);
             DirectorySecurity sec = directoryInfo.GetAccessControl();
             // A second pass with container and object inheritance so files and subfolders created
