@@ -86,6 +86,13 @@ public class CoreHelpersTests
     }
 
     [Fact]
+    public void TaPackageName_ComparesVersionsByNumberWithTheCutOff()
+    {
+        Assert.Equal("HPTouchpointAnalyticsClient.msi", Constants.GetTaMsiInstallerName("4.2.999.0"));
+        Assert.Equal("HPInsightsAnalytics.msi", Constants.GetTaMsiInstallerName("10.0.0.0"));
+    }
+
+    [Fact]
     public void Log_FileListenerReceivesLines()
     {
         var path = Path.GetTempFileName();

@@ -256,11 +256,11 @@ namespace TAInstaller.Util
                 var lastSupportedVersion = TAIConfig.GetInstance().ReadString("NameChanges.lastSupportedTAVersion")
                                                 ?? NameChangesLastOldSupportedVersion_TA;
 
-                // This is a culture-sensitive string comparison, not a numeric one; it goes
-                // character by character. Example: "4.2.1696.0" against "4.2.1700.0" gives 1696 <
-                // 1700 at "6" < "7", so the first is older. A version equal to the cut-off also
+                // Numeric comparison, part by part, when both strings parse as versions; otherwise
+                // a culture-sensitive string comparison. Example: "4.2.1696.0" against "4.2.1700.0"
+                // gives 1696 < 1700, so the first is older. A version equal to the cut-off also
                 // takes the old name.
-                if (version.CompareTo(lastSupportedVersion) <= 0)
+                if (CompareVersionStrings(version, lastSupportedVersion) <= 0)
                 {
                     return Old_TAC_MSI;
                 }
@@ -289,9 +289,9 @@ namespace TAInstaller.Util
                 var lastSupportedVersion = TAIConfig.GetInstance().ReadString("NameChanges.lastSupportedTMVersion")
                                                 ?? NameChangesLastOldSupportedVersion_TM;
 
-                // String comparison, as in the TA method. A version equal to the cut-off still
+                // Same comparison as in the TA method. A version equal to the cut-off still
                 // maps to the old file name.
-                if (version.CompareTo(lastSupportedVersion) <= 0)
+                if (CompareVersionStrings(version, lastSupportedVersion) <= 0)
                 {
                     return Old_TM_MSI;
                 }
@@ -303,6 +303,16 @@ namespace TAInstaller.Util
                 Log.Error("Exception while getting TM Installer MSI Version " + e.Message);
             }
             return TM_MSI;
+        }
+
+        private static int CompareVersionStrings(string a, string b)
+        {
+            Version va, vb;
+            if (Version.TryParse(a, out va) && Version.TryParse(b, out vb))
+            {
+                return va.CompareTo(vb);
+            }
+            return a.CompareTo(b);
         }
 
         // Processes Time-outs
