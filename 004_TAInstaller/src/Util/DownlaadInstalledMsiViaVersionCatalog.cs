@@ -72,6 +72,12 @@ namespace TAInstaller.Util
             ApplicationCatalog catalog = GetValidApplicationCatalog(out string errMsg);
             #endregion
 
+            if (catalog == null)
+            {
+                Log.Warning($"App-Catalog not found for '{_appType}'.");
+                return string.Empty;
+            }
+
             if (_appType == MFDSource.TAService)
             {
                 string baseUrl = FormatUrl(_catalogUtils.GetTAClientMsiDownloadUrl());
