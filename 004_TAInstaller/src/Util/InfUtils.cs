@@ -99,9 +99,9 @@ namespace TAInstaller.Util
 
             try
             {
-                // OpenSubKey returns null when the policy key is missing, so the chained call
-                // throws; the catch logs this and the method returns an empty result.
-                var fusionSalt = Registry.LocalMachine.OpenSubKey(_regLocation, true).OpenSubKey("IXVEVO Analytics");
+                // OpenSubKey returns null when the policy key is missing; fusionSalt is then null
+                // and the 32-bit view below is consulted.
+                var fusionSalt = Registry.LocalMachine.OpenSubKey(_regLocation, true)?.OpenSubKey("IXVEVO Analytics");
 
                 if (fusionSalt != null)
                 {
@@ -116,7 +116,7 @@ namespace TAInstaller.Util
                 // native view, and its values are applied on top of the ones already set.
                 if (string.IsNullOrEmpty(targetContent.TargetContent) || string.IsNullOrEmpty(targetContent.OriginContent))
                 {
-                    fusionSalt = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(_regLocation32, true).OpenSubKey("IXVEVO Analytics");
+                    fusionSalt = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(_regLocation32, true)?.OpenSubKey("IXVEVO Analytics");
                     if (fusionSalt != null)
                     {
                         targetContent.AddTargetContent(Convert.ToString(fusionSalt.GetValue("TargetContent", string.Empty)));
