@@ -24,6 +24,7 @@ namespace TAInstaller.Util
         }
 
         private ApplicationCatalog _appCatalog;
+        private bool _appCatalogValidated;
         public Catalog Catalog { get; set; }
         public bool SetTacVersion => _appType == MFDSource.TAService;
 
@@ -31,7 +32,7 @@ namespace TAInstaller.Util
         {
             string msg = string.Empty;
             res = string.Empty;
-            if (_appCatalog != null)
+            if (_appCatalog != null && _appCatalogValidated)
             {
                 res = $"'{_appCatalog.AppName}' :: '{_appCatalog.AppVersion}' App-Catalog found.";
                 return _appCatalog;
@@ -113,6 +114,7 @@ namespace TAInstaller.Util
                     _appCatalog = minSupportedCatalog;
                 }
             }
+            _appCatalogValidated = true;
             return _appCatalog;
 
         }
