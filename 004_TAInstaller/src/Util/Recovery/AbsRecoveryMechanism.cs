@@ -140,11 +140,10 @@ namespace TAInstaller.Util.Recovery
 
 
             // WaitForExit returns after the timeout even if the process is still running; ExitCode
-            // then throws InvalidOperationException, which is not caught here.
+            // is only read once the process has exited, otherwise the result stays null.
             if (timeout.TotalMilliseconds > 0)
             {
-                process.WaitForExit(Convert.ToInt32(timeout.TotalMilliseconds));
-                exitCode = process.ExitCode;
+                exitCode = process.WaitForExit(Convert.ToInt32(timeout.TotalMilliseconds)) ? process.ExitCode : (int?)null;
                 Log.Info("Repair command has been completed. exitcode is " +  exitCode);
             }
             else
