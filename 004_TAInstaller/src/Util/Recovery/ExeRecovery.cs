@@ -39,7 +39,7 @@ namespace TAInstaller.Util.Recovery
                 }
                 else if (GetServiceConsoleRunning() == false)
                 {
-                    StartService(constant);
+                    exercom_repaired = StartService(constant);
                     MFDStateHelper.ClearServiceMFD(service);
                 }
                 else
@@ -54,7 +54,7 @@ namespace TAInstaller.Util.Recovery
                 Log.Info($"::{e.Message}:: while trying to recover {service}");
             }
 
-            // This always returns false, so RepairService always logs the result as a failure.
+            // Returns whether the service was started, which RepairService logs as the result.
             return exercom_repaired;
         }
 
@@ -95,12 +95,12 @@ namespace TAInstaller.Util.Recovery
         }
 
         /// <summary>
-        /// One pass only: when the service is not installed it is created, but the loop ends before
+        /// When the service is not installed it is created, and the loop makes
         /// a second start attempt.
         /// </summary>
         private bool StartService(ServiceConstants properties)
         {
-            int tries = 1;
+            int tries = 2;
             bool start = false;
             while (0 < tries--)
             {
