@@ -17,9 +17,9 @@ namespace TAInstaller.Util.Recovery
         {
             get
             {
-                // Empty only when both parts are empty. If just one is set, Path.Combine returns
-                // the other part, and a null part makes it throw.
-                if (string.IsNullOrEmpty(InstalledLocationPath) && string.IsNullOrEmpty(InstalledPackageName))
+                // Empty when either part is empty, since Path.Combine would otherwise return
+                // only the other part, and a null part makes it throw.
+                if (string.IsNullOrEmpty(InstalledLocationPath) || string.IsNullOrEmpty(InstalledPackageName))
                 {
                     return string.Empty;
                 }
