@@ -186,12 +186,12 @@ namespace TAInstaller.Util
                             return installedVer != new Version();
                         }
                     case MFDSource.PluginPkgInstaller:
-                        if (installerType == InstallerType.Msi)
+                        if (installerType == InstallerType.Msi || installerType == InstallerType.None)
                         {
                             installedVer = TAInstaller.RingForPluginsNamespace.RingForPluginsHelper.GetInstalledVersionRingForPlugins();
 
                         }
-                        // Returns true even when no MSI exists, leaving the version at 0.0.
+                        // Returns true even when no plugin package is cached, leaving the version at 0.0.
                         return true;
                     case MFDSource.WatchdogService:
                     default:
