@@ -397,9 +397,9 @@ namespace TAInstaller
                         {
                             rd.SetCurrentTMVersion(_currentTMVersion);
                             _tmCatalogUtils = rd.GetCatalogUtilObject("TM-Client");
-                            // IsPolicyVersionFound is called before the null check, so a null util
-                            // throws here.
-                            outputWriteDecision._isTMRingInvalidVersion = !_tmCatalogUtils.IsPolicyVersionFound();
+                            // IsPolicyVersionFound is called only when a util was returned; a null
+                            // util leaves the invalid-version flag false.
+                            outputWriteDecision._isTMRingInvalidVersion = _tmCatalogUtils != null && !_tmCatalogUtils.IsPolicyVersionFound();
                             if (_tmCatalogUtils != null) //Version found only with local tm-app-catalog, when internet is not accessible
                             {
                                 IsTMDevicesAlreadyInRing();
@@ -437,7 +437,7 @@ namespace TAInstaller
                         {
                             rd.SetCurrentTAVersion(_currentTAVersion);
                             _taCatalogUtils = rd.GetCatalogUtilObject("TA-Client");
-                            outputWriteDecision._isTARingInvalidVersion = !_taCatalogUtils.IsPolicyVersionFound();
+                            outputWriteDecision._isTARingInvalidVersion = _taCatalogUtils != null && !_taCatalogUtils.IsPolicyVersionFound();
                             if (_taCatalogUtils != null) //Version found only with local tm-app-catalog, when internet is not accessible
                             {
                                 IsTADevicesAlreadyInRing();
@@ -478,7 +478,7 @@ namespace TAInstaller
                         {
                             rd.SetCurrentPluginPkgVersion(_currentPluginPkgVersion);
                             _pluginPkgCatalogUtils = rd.GetCatalogUtilObject("Plugin-Package");
-                            outputWriteDecision._isPluginPkgRingInvalidVersion = !_pluginPkgCatalogUtils.IsPolicyVersionFound();
+                            outputWriteDecision._isPluginPkgRingInvalidVersion = _pluginPkgCatalogUtils != null && !_pluginPkgCatalogUtils.IsPolicyVersionFound();
                             if (_pluginPkgCatalogUtils != null) //Version found only with local tm-app-catalog, when internet is not accessible
                             {
                                 IsPluginPkgAlreadyInRing();
