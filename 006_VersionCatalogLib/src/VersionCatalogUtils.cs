@@ -825,10 +825,11 @@ namespace VersionCatalogLib
 
                 if (applicationCatalog != null)
                 {
-                    // Matches by exact version string only, ignoring app name, so the first entry
-                    // of any app with that version is the one updated.
+                    // Matches by exact version string and, when supplied, by app name, so the
+                    // first entry of that app with that version is the one updated.
                     var validApplicationCatalog = versionCatalogInfo.VersionCatalogs
-                                                    .Where(item => item.AppVersion.Equals(applicationCatalog.AppVersion))
+                                                    .Where(item => item.AppVersion.Equals(applicationCatalog.AppVersion)
+                                                        && (string.IsNullOrEmpty(applicationCatalog.AppName) || item.AppName == applicationCatalog.AppName))
                                                     .FirstOrDefault();
                     if (validApplicationCatalog != null)
                     {
