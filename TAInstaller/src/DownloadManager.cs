@@ -274,7 +274,7 @@ namespace TAInstaller
 
             if (TAIProxyResult == null)
             {
-                //For MRSHLP-7217 issue, the first step is to making sure the ProxyWorked Output has the right value all the time.
+                //The first step is making sure the ProxyWorked Output has the right value all the time.
                 //* Set the default properties of proxy worked if the instance is null. The null reference is not expected, 
                 //but adding this line just to make the code resilient. 
                 TAIProxyResult = ApplicationInstallResult.GetTAIProxyAppInstance();
@@ -295,7 +295,7 @@ namespace TAInstaller
                 //If there is a Proxy...
                 if (proxyListInfo != null && proxyListInfo.Count > 0)
                 {
-                    //MRSHLP-7217: Fixed 'Proxy' Presence in GPO and not in JSON File. 
+                    //'Proxy' Presence in GPO and not in JSON File. 
                     ProxyOutputDecision.IsCurrentProxyPresent = true;
 
                     MRUXmlFileStore<ProxyList> MostRecentlyUsedList = new MRUXmlFileStore<ProxyList>(Path.Combine(Constants.MRUFolderPath, callerMRUIdentity));
@@ -492,7 +492,7 @@ namespace TAInstaller
                 }
                 else
                 {
-                    //MRSHLP-7217: Fixed 'Proxy' Presence in GPO and not in JSON File. 
+                    //'Proxy' Presence in GPO and not in JSON File. 
                     ProxyOutputDecision.IsCurrentProxyPresent = false;
                 }
 
@@ -512,9 +512,9 @@ namespace TAInstaller
                         if (bflag)
                         {
                             TAIProxyResult.CurrentValue = "Direct";
-                            //MRSHLP-7217: Decision to move on to 'Worked' for Success either with proxy or without proxy(Tried by TA)
+                            //Decision to move on to 'Worked' for Success either with proxy or without proxy(Tried by TA)
                             ProxyOutputDecision.HadDirectWorked = true;
-                            //MRSHLP-7217: To satisfy all the scenarios of 'Proxy' Presence in GPO or not in the JSON File.
+                            //To satisfy all the scenarios of 'Proxy' Presence in GPO or not in the JSON File.
                             TAIProxyResult.PolicyErrorCode = ProxyOutputDecision.IsCurrentProxyPresent ? TAIProxyResult.PolicyErrorCode : 0;
                             TAIProxyResult.PolicyErrorMsg = ProxyOutputDecision.IsCurrentProxyPresent ? TAIProxyResult.PolicyErrorMsg : "Operation Successful";
                         }
@@ -639,9 +639,9 @@ namespace TAInstaller
                     TAIProxyResult.Action = ActionEnum.Completed;
                     TAIProxyResult.ActionStatus = ActionStatusEnum.Success;
                     TAIProxyResult.Method = ProxyInfo.GetDeviceProxyMethodValue();
-                    //MRSHLP-7217: Decision to move on to 'Worked' for Success either with proxy or without proxy(Tried by TA)
+                    //Decision to move on to 'Worked' for Success either with proxy or without proxy(Tried by TA)
                     ProxyOutputDecision.HadProxyWorked = true;
-                    //MRSHLP-7217: To satisfy all the scenarios of 'Proxy' Presence in GPO or not in the JSON File.
+                    //To satisfy all the scenarios of 'Proxy' Presence in GPO or not in the JSON File.
                     TAIProxyResult.PolicyErrorCode = 0;
                     TAIProxyResult.PolicyErrorMsg = "Operation Successful";
                 }
@@ -665,7 +665,7 @@ namespace TAInstaller
                     if (HadNotingWorked)
                     {
                         TAIProxyResult.CurrentValue = "None";
-                        //MRSHLP-7217: It counts as 'Failure' if all the attempts are made using any of the proxy method.
+                        //It counts as 'Failure' if all the attempts are made using any of the proxy method.
                         ProxyOutputDecision.HadNothingWorked = true;
                     }
 
@@ -732,7 +732,7 @@ namespace TAInstaller
 
             if (TAIProxyResult == null)
             {
-                //For MRSHLP-7217 issue, the first step is to making sure the ProxyWorked Output has the right value all the time.
+                //The first step is making sure the ProxyWorked Output has the right value all the time.
                 //* Set the default properties of proxy worked if the instance is null. The null reference is not expected, 
                 //but adding this line just to make the code resilient. 
                 TAIProxyResult = ApplicationInstallResult.GetTAIProxyAppInstance();
@@ -753,7 +753,7 @@ namespace TAInstaller
                 //If there is a Proxy...
                 if (proxyListInfo != null && proxyListInfo.Count > 0)
                 {
-                    //MRSHLP-7217: Fixed 'Proxy' Presence in GPO and not in JSON File. 
+                    //'Proxy' Presence in GPO and not in JSON File. 
                     ProxyOutputDecision.IsCurrentProxyPresent = true;
                     usedProxy = string.Empty;
                     MRUXmlFileStore<ProxyList> MostRecentlyUsedList = new MRUXmlFileStore<ProxyList>(Path.Combine(Constants.MRUFolderPath, callerMRUIdentity));
@@ -973,7 +973,7 @@ namespace TAInstaller
                 }
                 else
                 {
-                    //MRSHLP-7217: Fixed 'Proxy' Presence in GPO and not in JSON File. 
+                    //'Proxy' Presence in GPO and not in JSON File. 
                     ProxyOutputDecision.IsCurrentProxyPresent = false;
                 }
 
@@ -996,9 +996,9 @@ namespace TAInstaller
                         if (flag)
                         {
                             TAIProxyResult.CurrentValue = "Direct";
-                            //MRSHLP-7217: Decision to move on to 'Worked' for Success either with proxy or without proxy(Tried by TA)
+                            //Decision to move on to 'Worked' for Success either with proxy or without proxy(Tried by TA)
                             ProxyOutputDecision.HadDirectWorked = true;
-                            //MRSHLP-7217: To satisfy all the scenarios of 'Proxy' Presence in GPO or not in the JSON File.
+                            //To satisfy all the scenarios of 'Proxy' Presence in GPO or not in the JSON File.
                             TAIProxyResult.PolicyErrorCode = ProxyOutputDecision.IsCurrentProxyPresent ? TAIProxyResult.PolicyErrorCode : 0;
                             TAIProxyResult.PolicyErrorMsg = ProxyOutputDecision.IsCurrentProxyPresent ? TAIProxyResult.PolicyErrorMsg : "Operation Successful";
                         }

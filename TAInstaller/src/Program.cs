@@ -2078,7 +2078,6 @@ namespace TAInstaller
                             && !InfUtils.IsNullDriverInstalled(false, true) 
                             && ServiceFactoryImpl.GetServiceInstallerType(MFDSource.TAService) != InstallerType.Msi)
                         {
-                            // TAI-FAULT-56)
 
                             ErrorCodes errorCode = InstallState.CurrentState.Allows(Components.NullInf)
                                 ? ErrorCodes.NullDriverUninstallFailed
@@ -3217,7 +3216,7 @@ namespace TAInstaller
             }
 
             /*
-             * We must proceed when caller passes --run, to install core. See TA-1740.
+             * We must proceed when caller passes --run, to install core.
              */
             bool isFirstInstall = _versionManager.IsTACFirstInstallation;
             Version installedVersion = _versionManager.GetCurrentTAVersion()
@@ -3274,7 +3273,6 @@ namespace TAInstaller
                     // Success when either the first install completed or the integrity check
                     // passed.
                     var previousJobCompleted = _isIntegrityVerified || _isInit;    //True: Install, Signature check, Update
-                    //TAI-FAULT-48
                     var actionStatus = previousJobCompleted ? ActionStatusEnum.Success : ActionStatusEnum.Failure;
                     exitCodes = previousJobCompleted ? ExitCodes.Success : ExitCodes.Failed;
                     var errorCode = (long)(previousJobCompleted ? ExitCodes.Success.GetHashCode() : ExitCodes.Failed.GetHashCode());
@@ -3308,7 +3306,6 @@ namespace TAInstaller
                     outputWriteDecision._isTAInstallationFailed = true;
                     outputWriteDecision._isToCreateTAComSucFailedEvent = true;
 
-                    //TAI-FAULT-48
                     _updatePolicy(ApplicationInstallResult.GetTAAppInstance(), null, null, null, ActionEnum.Completed, ActionStatusEnum.Failure, null, null, null, null, null, null, null, (long)ExitCodes.Failed, "Problem executing TA Install: " + ex.Message, null, null);
                     exitCodes = ExitCodes.Failed;
                 }
@@ -3427,7 +3424,6 @@ namespace TAInstaller
 
             if (_unInstall)
             {
-                //TAI-FAULT-46
                 _updatePolicy(ApplicationInstallResult.GetTAAppInstance(), null, null, null, ActionEnum.Completed, ActionStatusEnum.Success, null, null, null, null, null, null, null, null, null, null, null);
                 if (!_infUninstall)
                 {
