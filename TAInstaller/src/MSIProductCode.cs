@@ -40,13 +40,13 @@ namespace TAInstaller
             {
                 try
                 {
-                    int sum = 0;
+                    int productIndex = 0;
                     int result;
                     do
                     {
                         // 39 chars holds a 38-character braced GUID plus the terminating null.
                         sb = new StringBuilder(39);
-                        result = NativeMethods.MsiEnumRelatedProducts(upgradeCode, 0, sum++, sb);
+                        result = NativeMethods.MsiEnumRelatedProducts(upgradeCode, 0, productIndex++, sb);
 
                     } while (!IsProductInstalled(sb.ToString()) && result == 0);
                     if (!string.IsNullOrWhiteSpace(Convert.ToString(sb)))

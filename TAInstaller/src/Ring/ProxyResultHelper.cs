@@ -133,30 +133,30 @@ namespace TAInstaller.Ring
                 if (bProxyoutput)
                 {
                     //TM - Client, TA - Client, TAI Client -> Only Proxy outputs ,for all proxy output except NullProxy output all app with failure status is filtered and then execusted one ny one
-                    foreach (var RPOappName in policyOutput.appInfo.Where((RPOappName => ((((RPOappName.Policy != PolicyEnum.Nullpolicy) && (RPOappName.Policy != PolicyEnum.VersionNonRing))) && (RPOappName.ActionStatus != ActionStatusEnum.Failure)))))
+                    foreach (var appResult in policyOutput.appInfo.Where((appResult => ((((appResult.Policy != PolicyEnum.Nullpolicy) && (appResult.Policy != PolicyEnum.VersionNonRing))) && (appResult.ActionStatus != ActionStatusEnum.Failure)))))
                     {
 
                         bool isEqual = false;
                         // Only these three app names are compared against the cache. Any other
                         // name keeps isEqual false and is never removed.
-                        switch (RPOappName.AppName)
+                        switch (appResult.AppName)
                         {
                             // If proxy output
                             case "TM-Client":
                                 //Hash of proxy output which has to be reported as part of success
-                                encodedDataObj.inputTMProxyDataHashEncodeData = GetHashEncodedData(RPOappName);
+                                encodedDataObj.inputTMProxyDataHashEncodeData = GetHashEncodedData(appResult);
                                 //Comparing with PelroRa cached value, if matches skip proessing further
                                 isEqual = encodedDataObj.inputTMProxyDataHashEncodeData == PelroRaHashObj.TMProxy;
                                 break;
                             case "TA-Client":
                                 //Hash of proxy output which has to be reported as part of success
-                                encodedDataObj.inputTACProxyDataHashEncodeData = GetHashEncodedData(RPOappName);
+                                encodedDataObj.inputTACProxyDataHashEncodeData = GetHashEncodedData(appResult);
                                 //Comparing with PelroRa cached value, if matches skip proessing further
                                 isEqual = encodedDataObj.inputTACProxyDataHashEncodeData == PelroRaHashObj.TACProxy;
                                 break;
                             case "HPInsightsUpdater":
                                 //Hash of proxy output which has to be reported as part of success
-                                encodedDataObj.inputTAIProxyDataHashEncodeData = GetHashEncodedData(RPOappName);
+                                encodedDataObj.inputTAIProxyDataHashEncodeData = GetHashEncodedData(appResult);
                                 //Comparing with PelroRa cached value, if matches skip proessing further
                                 isEqual = encodedDataObj.inputTAIProxyDataHashEncodeData == PelroRaHashObj.TAIProxy;
                                 break;
@@ -169,41 +169,41 @@ namespace TAInstaller.Ring
                         // kept, even though the hashes are still computed and written out below.
                         if (!isfresh && isEqual)
                         {
-                            Log.Info($"Removing entry for `{RPOappName.AppName}`:`{RPOappName.Policy}`"); // To be shown in Pelrora log
-                            applist.Remove(RPOappName);
+                            Log.Info($"Removing entry for `{appResult.AppName}`:`{appResult.Policy}`"); // To be shown in Pelrora log
+                            applist.Remove(appResult);
                         }
                     }
                 }
                 else              // If ring Result
                 {
                     // For other than nullProxy and version non-ring output, all app with failure status is filtered and then execusted one ny one
-                    foreach (var appName in policyOutput.appInfo.Where((RPOappName => ((((RPOappName.Policy == PolicyEnum.Nullpolicy) || (RPOappName.Policy == PolicyEnum.VersionNonRing))) && (RPOappName.ActionStatus != ActionStatusEnum.Failure)))))
+                    foreach (var appResult in policyOutput.appInfo.Where((appResult => ((((appResult.Policy == PolicyEnum.Nullpolicy) || (appResult.Policy == PolicyEnum.VersionNonRing))) && (appResult.ActionStatus != ActionStatusEnum.Failure)))))
                     {
 
                         bool isResultEqual = false;
 
-                        if (appName.AppName == "TM-Client")     //TM-Client
+                        if (appResult.AppName == "TM-Client")     //TM-Client
                         {
-                            if (appName.Policy == PolicyEnum.VersionNonRing)
+                            if (appResult.Policy == PolicyEnum.VersionNonRing)
                             {
                                 // Set only when the Completed-or-null hash matched. The Initiated
                                 // check below ORs it in, so a matched completion also drops an
                                 // Initiated entry that would otherwise differ.
                                 var skipMatchResultHash = false;//flag to check if hash successfully matched, so avoid setting SkipMatchResultHash to fasle in other case
                                 // A null Action is treated the same as Completed.
-                                if (appName.Action == ActionEnum.Completed || appName.Action == null)
+                                if (appResult.Action == ActionEnum.Completed || appResult.Action == null)
                                 {
-                                    encodedDataObj.TMNonRingCSorFHashEncodeData = GetHashEncodedData(appName);
+                                    encodedDataObj.TMNonRingCSorFHashEncodeData = GetHashEncodedData(appResult);
                                     //(For media 7.x and 8.x)If public CCs and none failed file exists, then heartbeat event has to be skipped even for refresh event, if hash for Heartbeat matches
-                                    if (!appName.RefreshEvent && encodedDataObj.TMNonRingCSorFHashEncodeData == PelroRaHashObj.TMCSorFNonRing)
+                                    if (!appResult.RefreshEvent && encodedDataObj.TMNonRingCSorFHashEncodeData == PelroRaHashObj.TMCSorFNonRing)
                                     {
                                         isResultEqual = true;
                                         skipMatchResultHash = true;
                                     }
                                 }
-                                if (appName.Action == ActionEnum.Initiated)
+                                if (appResult.Action == ActionEnum.Initiated)
                                 {
-                                    encodedDataObj.TMNonRingISHashEncodeData = GetHashEncodedData(appName);
+                                    encodedDataObj.TMNonRingISHashEncodeData = GetHashEncodedData(appResult);
                                     // Whichever branch runs last decides isResultEqual. An
                                     // Initiated result can be dropped either by its own hash or by
                                     // the flag above.
@@ -212,88 +212,88 @@ namespace TAInstaller.Ring
                             }
                             else//TM client - Ring scenario
                             {
-                                if (appName.Action == ActionEnum.Initiated)
+                                if (appResult.Action == ActionEnum.Initiated)
                                 {
-                                    encodedDataObj.TMRingISHashEncodeData = GetHashEncodedData(appName);
+                                    encodedDataObj.TMRingISHashEncodeData = GetHashEncodedData(appResult);
                                     isResultEqual = encodedDataObj.TMRingISHashEncodeData == PelroRaHashObj.TMISRing;
                                 }
-                                if (appName.Action == ActionEnum.Completed || appName.Action == null)
+                                if (appResult.Action == ActionEnum.Completed || appResult.Action == null)
                                 {
-                                    encodedDataObj.TMRingCSorFHashEncodeData = GetHashEncodedData(appName);
+                                    encodedDataObj.TMRingCSorFHashEncodeData = GetHashEncodedData(appResult);
                                     // A refresh event is never dropped in the ring scenario, even
                                     // when its hash matches the cache.
-                                    isResultEqual = !appName.RefreshEvent && encodedDataObj.TMRingCSorFHashEncodeData == PelroRaHashObj.TMCSorFRing;
+                                    isResultEqual = !appResult.RefreshEvent && encodedDataObj.TMRingCSorFHashEncodeData == PelroRaHashObj.TMCSorFRing;
                                 }
                             }
                         }
-                        else if (appName.AppName == "TA-Client")   //TA-Client
+                        else if (appResult.AppName == "TA-Client")   //TA-Client
                         {
-                            if (appName.Policy == PolicyEnum.VersionNonRing)
+                            if (appResult.Policy == PolicyEnum.VersionNonRing)
                             {
                                 var skipMatchResultHash = false;//flag to check if hash successfully matched, so avoid setting SkipMatchResultHash to fasle in other case
-                                if (appName.Action == ActionEnum.Completed || appName.Action == null)
+                                if (appResult.Action == ActionEnum.Completed || appResult.Action == null)
                                 {
-                                    encodedDataObj.TANonRingCSorFHashEncodeData = GetHashEncodedData(appName);
+                                    encodedDataObj.TANonRingCSorFHashEncodeData = GetHashEncodedData(appResult);
                                     //(For media 7.x and 8.x)If public CCs and none failed file exists, then heartbeat event has to be skipped even for refresh event, if hash for Heartbeat matches
-                                    if (!appName.RefreshEvent && encodedDataObj.TANonRingCSorFHashEncodeData == PelroRaHashObj.TACSorFNonRing)
+                                    if (!appResult.RefreshEvent && encodedDataObj.TANonRingCSorFHashEncodeData == PelroRaHashObj.TACSorFNonRing)
                                     {
                                         isResultEqual = true;
                                         skipMatchResultHash = true;
                                     }
                                 }
-                                if (appName.Action == ActionEnum.Initiated)
+                                if (appResult.Action == ActionEnum.Initiated)
                                 {
-                                    encodedDataObj.TANonRingISHashEncodeData = GetHashEncodedData(appName);
+                                    encodedDataObj.TANonRingISHashEncodeData = GetHashEncodedData(appResult);
                                     isResultEqual = encodedDataObj.TANonRingISHashEncodeData == PelroRaHashObj.TAISNonRing || skipMatchResultHash;
                                 }
                             }
                             else//TA client - Ring scenario
                             {
-                                if (appName.Action == ActionEnum.Initiated)
+                                if (appResult.Action == ActionEnum.Initiated)
                                 {
-                                    encodedDataObj.TARingISHashEncodeData = GetHashEncodedData(appName);
+                                    encodedDataObj.TARingISHashEncodeData = GetHashEncodedData(appResult);
                                     isResultEqual = encodedDataObj.TARingISHashEncodeData == PelroRaHashObj.TAISRing;
                                 }
-                                if (appName.Action == ActionEnum.Completed || appName.Action == null)
+                                if (appResult.Action == ActionEnum.Completed || appResult.Action == null)
                                 {
-                                    encodedDataObj.TARingCSorFHashEncodeData = GetHashEncodedData(appName);
-                                    isResultEqual = !appName.RefreshEvent && encodedDataObj.TARingCSorFHashEncodeData == PelroRaHashObj.TACSorFRing;
+                                    encodedDataObj.TARingCSorFHashEncodeData = GetHashEncodedData(appResult);
+                                    isResultEqual = !appResult.RefreshEvent && encodedDataObj.TARingCSorFHashEncodeData == PelroRaHashObj.TACSorFRing;
                                 }
                             }
                         }
-                        else if (appName.AppName == "Plugin-Package")   //Plugin-Package
+                        else if (appResult.AppName == "Plugin-Package")   //Plugin-Package
                         {
-                            if (appName.Policy == PolicyEnum.VersionNonRing)
+                            if (appResult.Policy == PolicyEnum.VersionNonRing)
                             {
                                 var skipMatchResultHash = false;//flag to check if hash successfully matched, so avoid setting SkipMatchResultHash to fasle in other case
-                                if (appName.Action == ActionEnum.Completed || appName.Action == null)
+                                if (appResult.Action == ActionEnum.Completed || appResult.Action == null)
                                 {
-                                    encodedDataObj.PluginPkgNonRingCSorFHashEncodeData = GetHashEncodedData(appName);
+                                    encodedDataObj.PluginPkgNonRingCSorFHashEncodeData = GetHashEncodedData(appResult);
                                     //(For media 7.x and 8.x)If public CCs and none failed file exists, then heartbeat event has to be skipped even for refresh event, if hash for Heartbeat matches
-                                    if (!appName.RefreshEvent && encodedDataObj.PluginPkgNonRingCSorFHashEncodeData == PelroRaHashObj.PluginPkgSorFNonRing)
+                                    if (!appResult.RefreshEvent && encodedDataObj.PluginPkgNonRingCSorFHashEncodeData == PelroRaHashObj.PluginPkgSorFNonRing)
                                     {
                                         isResultEqual = true;
                                         skipMatchResultHash = true;
                                     }
 
                                 }
-                                if (appName.Action == ActionEnum.Initiated)
+                                if (appResult.Action == ActionEnum.Initiated)
                                 {
-                                    encodedDataObj.PluginPkgNonRingISHashEncodeData = GetHashEncodedData(appName);
+                                    encodedDataObj.PluginPkgNonRingISHashEncodeData = GetHashEncodedData(appResult);
                                     isResultEqual = encodedDataObj.PluginPkgNonRingISHashEncodeData == PelroRaHashObj.PluginPkgISRing || skipMatchResultHash;
                                 }
                             }
                             else//Plugin Pakc Ring scenario
                             {
-                                if (appName.Action == ActionEnum.Initiated)
+                                if (appResult.Action == ActionEnum.Initiated)
                                 {
-                                    encodedDataObj.PluginPkgRingISHashEncodeData = GetHashEncodedData(appName);
+                                    encodedDataObj.PluginPkgRingISHashEncodeData = GetHashEncodedData(appResult);
                                     isResultEqual = encodedDataObj.PluginPkgRingISHashEncodeData == PelroRaHashObj.PluginPkgISRing;
                                 }
-                                if (appName.Action == ActionEnum.Completed || appName.Action == null)
+                                if (appResult.Action == ActionEnum.Completed || appResult.Action == null)
                                 {
-                                    encodedDataObj.PluginPkgRingCSorFHashEncodeData = GetHashEncodedData(appName);
-                                    isResultEqual = !appName.RefreshEvent && encodedDataObj.PluginPkgRingCSorFHashEncodeData == PelroRaHashObj.PluginPkgSorFRing;
+                                    encodedDataObj.PluginPkgRingCSorFHashEncodeData = GetHashEncodedData(appResult);
+                                    isResultEqual = !appResult.RefreshEvent && encodedDataObj.PluginPkgRingCSorFHashEncodeData == PelroRaHashObj.PluginPkgSorFRing;
                                 }
                             }
                         }
@@ -302,7 +302,7 @@ namespace TAInstaller.Ring
                             // Every app name not matched above shares the single TAI slot. If
                             // several such results arrive, the last one processed sets the value
                             // that gets cached.
-                            encodedDataObj.inputTAIDataHashEncodeData = GetHashEncodedData(appName);
+                            encodedDataObj.inputTAIDataHashEncodeData = GetHashEncodedData(appResult);
                             isResultEqual = encodedDataObj.inputTAIDataHashEncodeData == PelroRaHashObj.TAI;
                         }
 
@@ -310,8 +310,8 @@ namespace TAInstaller.Ring
                         // This keeps the first report after the cache is created complete.
                         if (!isfresh && isResultEqual)
                         {
-                            Log.Info($"Removing entry for `{appName?.AppName}` : `{appName.Policy}`"); // To be shown in Pelrora log
-                            applist.Remove(appName);
+                            Log.Info($"Removing entry for `{appResult?.AppName}` : `{appResult.Policy}`"); // To be shown in Pelrora log
+                            applist.Remove(appResult);
                         }
                     }
                 }

@@ -17,7 +17,7 @@ namespace TAInstaller.Util
             string TaiPathToUpdate = string.Empty;
             Version technpulseVersion = null;
             Version MSMVersion = null;
-            Version localappdata = null;
+            Version programFilesVersion = null;
             Version currentVersionRunning = null;
 
             Dictionary<Version, string> versions = new Dictionary<Version, string>();
@@ -67,12 +67,12 @@ namespace TAInstaller.Util
                 if (File.Exists(taiPelroraLocation))
                 {
 
-                    localappdata = new Version(FileVersionInfo
+                    programFilesVersion = new Version(FileVersionInfo
                         .GetVersionInfo(taiPelroraLocation).FileVersion);
                 }
                 else
                 {
-                    localappdata = new Version();
+                    programFilesVersion = new Version();
                 }
 
                 if (File.Exists(Constants.TAInstallerExecutingFullName))
@@ -90,13 +90,13 @@ namespace TAInstaller.Util
                 versions.Add(technpulseVersion, Constants.Programfilesx86TaiToolsPath);
                 if (!versions.ContainsKey(MSMVersion))
                     versions.Add(MSMVersion, Constants.TAInstallerExeMSMPath);
-                if (!versions.ContainsKey(localappdata))
-                    versions.Add(localappdata, taiPelroraLocation);
+                if (!versions.ContainsKey(programFilesVersion))
+                    versions.Add(programFilesVersion, taiPelroraLocation);
                 if (!versions.ContainsKey(currentVersionRunning))
                     versions.Add(currentVersionRunning, Constants.TAInstallerExecutingFullName);
 
                 var v1 = technpulseVersion > MSMVersion ? technpulseVersion : MSMVersion;
-                var v2 = localappdata > currentVersionRunning ? localappdata : currentVersionRunning;
+                var v2 = programFilesVersion > currentVersionRunning ? programFilesVersion : currentVersionRunning;
                 // The highest of the four versions, e.g. 1.2, 1.3, 0.0 and 1.1 gives 1.3. It is
                 // always a key, since every version was added or already present.
                 var l = v1 > v2 ? v1 : v2;
