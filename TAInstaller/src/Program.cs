@@ -1742,10 +1742,10 @@ namespace TAInstaller
                             // Events saved by an earlier run that were never consumed are appended
                             // to this run's events. The saved file is capped at 5 MB by
                             // GetSavedPelroRaOutput.
-                            RingPolicyOutput spRPO = GetSavedPelroRaOutput();
-                            if (spRPO != null && spRPO.appInfo != null && spRPO.appInfo.Count > 0)
+                            RingPolicyOutput savedOutput = GetSavedPelroRaOutput();
+                            if (savedOutput != null && savedOutput.appInfo != null && savedOutput.appInfo.Count > 0)
                             {
-                                RPO.appInfo.AddRange(spRPO.appInfo);
+                                RPO.appInfo.AddRange(savedOutput.appInfo);
                             }
 
                             if (RPO != null && RPO.appInfo != null && RPO.appInfo.Count > 0)
@@ -2650,13 +2650,13 @@ namespace TAInstaller
 
                         if (!string.IsNullOrEmpty(cached))
                         {
-                            var waozCached = JsonConvert.DeserializeObject<TMVerNonVerOutput>(cached);
-                            if (waozCached == null)
+                            var cachedOutput = JsonConvert.DeserializeObject<TMVerNonVerOutput>(cached);
+                            if (cachedOutput == null)
                             {
                                 outputWriteDecision._isToCreateTMComSucFailedEvent = true;
                             }
-                            else if ((!Equals(waozCached?.TMPolicyStatus, installTMResult?.PolicyStatus))
-                                || (!Equals(waozCached?.TMVerExpDate, installTMResult?.PolicyExpDate)))
+                            else if ((!Equals(cachedOutput?.TMPolicyStatus, installTMResult?.PolicyStatus))
+                                || (!Equals(cachedOutput?.TMVerExpDate, installTMResult?.PolicyExpDate)))
                             {
                                 outputWriteDecision._isToCreateTMComSucFailedEvent = true;
                             }
@@ -2686,13 +2686,13 @@ namespace TAInstaller
                         var cached = com_suc_failcache.ReadToEnd();
                         if (!string.IsNullOrEmpty(cached))
                         {
-                            var waozCached = JsonConvert.DeserializeObject<TAVerNonVerOutput>(cached);
-                            if (waozCached == null)
+                            var cachedOutput = JsonConvert.DeserializeObject<TAVerNonVerOutput>(cached);
+                            if (cachedOutput == null)
                             {
                                 outputWriteDecision._isToCreateTAComSucFailedEvent = true;
                             }
-                            else if ((!Equals(waozCached?.TAPolicyStatus, installTAResult?.PolicyStatus))
-                            || (!Equals(waozCached?.TAVerExpDate, installTAResult?.PolicyExpDate)))
+                            else if ((!Equals(cachedOutput?.TAPolicyStatus, installTAResult?.PolicyStatus))
+                            || (!Equals(cachedOutput?.TAVerExpDate, installTAResult?.PolicyExpDate)))
                             {
                                 outputWriteDecision._isToCreateTAComSucFailedEvent = true;
                             }
@@ -3539,14 +3539,14 @@ namespace TAInstaller
             DeployerName = "";
             if (lstArgs.Contains("--deployer"))
             {
-                var intDeployerNameps = lstArgs.IndexOf("--deployer");
-                if (intDeployerNameps >= lstArgs.Count - 1)
+                var deployerSwitchIndex = lstArgs.IndexOf("--deployer");
+                if (deployerSwitchIndex >= lstArgs.Count - 1)
                 {
                     Log.Error("Missing deployer name.");
                     return false;
                 }
 
-                DeployerName = lstArgs[intDeployerNameps + 1];
+                DeployerName = lstArgs[deployerSwitchIndex + 1];
             }
 
             if (lstArgs.Contains("--temporaryfolder"))
@@ -3668,7 +3668,7 @@ namespace TAInstaller
 
         private RingPolicyOutput GetSavedPelroRaOutput()
         {
-            RingPolicyOutput spRPO = null;
+            RingPolicyOutput savedOutput = null;
 
             string ringPolicyData = string.Empty;
             try
@@ -3680,7 +3680,7 @@ namespace TAInstaller
                 if (jsonFileInfo.Exists && jsonFileInfo.Length > 5242880L)
                 {
                     Log.Info("File size is greater than 5 Mb. Create a new file.");
-                    return spRPO;
+                    return savedOutput;
                 }
 
                 PelroRaoutputFile?.FileInfo?.Refresh();
@@ -3697,7 +3697,7 @@ namespace TAInstaller
 
                         if (byteData != null && byteData.Length > 0)
                         {
-                            spRPO = JsonConvert.DeserializeObject<RingPolicyOutput>(Encoding.UTF8.GetString(byteData));
+                            savedOutput = JsonConvert.DeserializeObject<RingPolicyOutput>(Encoding.UTF8.GetString(byteData));
                         }
                     }
                 }
@@ -3706,7 +3706,7 @@ namespace TAInstaller
             {
                 Log.Error("Error while Getting Save data '" + PelroRaoutputFile?.FileInfo?.FullName + "'.\nException : " + ex.Message);
             }
-            return spRPO;
+            return savedOutput;
         }
 
         private void SavePelroRaOutput(string inputData)
@@ -3807,8 +3807,8 @@ namespace TAInstaller
                 }
                 else
                 {
-                    var etProxies = List?.Count ?? 0;
-                    Log.Warning(string.Format("Unable to append *proxyoutput.json. Result length :: {0}", etProxies));
+                    var proxyResultCount = List?.Count ?? 0;
+                    Log.Warning(string.Format("Unable to append *proxyoutput.json. Result length :: {0}", proxyResultCount));
                 }
             }
             catch (Exception ex)

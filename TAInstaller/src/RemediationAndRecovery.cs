@@ -240,12 +240,12 @@ namespace TAInstaller
                     UninstallCatalogs(catalogProcessorList);
                 }
 
-                string potsStatus = JsonConvert.SerializeObject(processStatus);
-                Log.Info("Catalogs Process Status : " + potsStatus);
+                string processStatusJson = JsonConvert.SerializeObject(processStatus);
+                Log.Info("Catalogs Process Status : " + processStatusJson);
 
                 if (externalLibrariesInfo.EventLogForCatalogStatus)
                 {
-                    EventLogUtils.WriteEntryInEvents(potsStatus, EventLogEntryType.Information, WindowsEventCodes.Catalog_Process_Status, "BRIDELINDiag", EventLogEntryType.Information, "HPTAClient");
+                    EventLogUtils.WriteEntryInEvents(processStatusJson, EventLogEntryType.Information, WindowsEventCodes.Catalog_Process_Status, "BRIDELINDiag", EventLogEntryType.Information, "HPTAClient");
                 }
 
             }

@@ -445,12 +445,12 @@ namespace TAInstaller
                 {
                     // Fallback when neither rename produced a name; the command then copies over
                     // the last name this call returns.
-                    String oldttailExe = RenameCurrentTAInstallerExe(LocalPathTAInstallerRunning);
+                    String renamedExeName = RenameCurrentTAInstallerExe(LocalPathTAInstallerRunning);
                     Log.Info("Assuming TAInstaller is running from unkonown location");
                     // cmd waits 5 seconds so this process can exit and release its handles, copies
                     // the new build over the target, deletes the download, then starts the running
                     // path again with the new arguments.
-                    strCmdText = String.Format(" /C timeout /T 5 & copy /Y \"{0}\" \"{1}\" & del \"{0}\" & \"{2}\" {3}", LocalPathTAInstallerUpdated, oldttailExe, LocalPathTAInstallerRunning, tailExeStartupCommand);
+                    strCmdText = String.Format(" /C timeout /T 5 & copy /Y \"{0}\" \"{1}\" & del \"{0}\" & \"{2}\" {3}", LocalPathTAInstallerUpdated, renamedExeName, LocalPathTAInstallerRunning, tailExeStartupCommand);
                 }
                 if (!String.IsNullOrEmpty(tailInMsmName))
                 {

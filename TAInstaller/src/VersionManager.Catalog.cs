@@ -93,11 +93,11 @@ namespace TAInstaller
                     Log.Info("IXVEVO Services Scan SH is not installed");
                 }
                 eventType = "IXVEVO Services Scan SH Version is: " + sHVersion;
-                string tReVersion = "NA";
+                string tpCoreVersion = "NA";
                 if (ProcessInfo.IsTPCoreInstalled())
                 {
-                    tReVersion = ProcessInfo.GetTPCoreVersion();
-                    Log.Info("IXVEVO Services Scan Driver Version is: " + tReVersion);
+                    tpCoreVersion = ProcessInfo.GetTPCoreVersion();
+                    Log.Info("IXVEVO Services Scan Driver Version is: " + tpCoreVersion);
                     if (ProcessInfo.IsTPCoreStopped())
                     {
                         Log.Info("IXVEVO Services Scan driver service is not running");
@@ -108,7 +108,7 @@ namespace TAInstaller
                     Log.Info("IXVEVO Services Scan Driver is not installed");
                 }
 
-                eventType = eventType + ", IXVEVO Services Scan Driver Version is: " + tReVersion;
+                eventType = eventType + ", IXVEVO Services Scan Driver Version is: " + tpCoreVersion;
 
             }
             // Generate telemetry event for good.

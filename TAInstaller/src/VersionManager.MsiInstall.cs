@@ -79,7 +79,7 @@ namespace TAInstaller
             {
                 //Fetching the deployers from older version
                 string olddeployers = applicationInstalled.Deployers;
-                string oritgin = applicationInstalled.OriginContent;
+                string originContent = applicationInstalled.OriginContent;
                 string target = applicationInstalled.TargetContent;
 
                 // Refreshes _taprodcode to the currently installed product so the new application
@@ -100,7 +100,7 @@ namespace TAInstaller
                 }
 
                 //Migrate oritin and target content
-                newapplication.SetOriginContent(oritgin);
+                newapplication.SetOriginContent(originContent);
                 newapplication.SetTargetContent(target);
 
                 //writing into taprograf, new deployer

@@ -352,9 +352,9 @@ namespace TAInstaller
                 KillGpuClientInfo();
                 // CASL is removed before the MSI uninstall is attempted.
                 if (remove_casl) UninstallCASL();
-                // The loop tries again while attem is still 0 or more after the decrement.
+                // The loop tries again while attemptsLeft is still 0 or more after the decrement.
                 // Starting from 5, that allows up to 6 calls to UninstallMSI before giving up.
-                int attem = 5;
+                int attemptsLeft = 5;
                 try
                 {
                     do
@@ -367,8 +367,8 @@ namespace TAInstaller
                             Log.Info("Uninstalled TAC MSI successfully");
                             break;
                         }
-                        attem--;
-                    } while (0 <= attem);
+                        attemptsLeft--;
+                    } while (0 <= attemptsLeft);
                 }
                 catch (Exception ex)
                 {

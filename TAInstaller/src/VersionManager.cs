@@ -403,11 +403,11 @@ namespace TAInstaller
 
             Thread.Sleep(1000 * 30);
 
-            ServiceController SrvObj1 = new ServiceController("hpLHWatchdog");
-            bool HPLHWatchdog_Service_Status = ServiceOperation(ref SrvObj1, "hpLHWatchdog", StartService);
+            ServiceController watchdogService = new ServiceController("hpLHWatchdog");
+            bool HPLHWatchdog_Service_Status = ServiceOperation(ref watchdogService, "hpLHWatchdog", StartService);
             if (HPLHWatchdog_Service_Status == true)
             {
-                Log.Info("Success in Executing service" + SrvObj1.DisplayName);
+                Log.Info("Success in Executing service" + watchdogService.DisplayName);
             }
 
             Thread.Sleep(1000 * 30);

@@ -485,9 +485,9 @@ namespace TAInstaller.Ring
                 // null.
                 versionAppInfo = catalogInfo?.GetVersionCatalogInfo()?.VersionCatalogs?.Where(item => string.Equals(item.AppVersion, versionSetInPolicy?.Trim())).FirstOrDefault();
             }
-            catch (Exception Register_version_db_eror)
+            catch (Exception ex)
             {
-                Log.Error("Unable to get registry version application catalog: ss" + Register_version_db_eror.Message);
+                Log.Error("Unable to get registry version application catalog: ss" + ex.Message);
             }
             
             return versionAppInfo;
@@ -623,10 +623,10 @@ namespace TAInstaller.Ring
             }
             // Both strings must parse as versions, or this throws. Missing parts compare lower, so
             // "2.1" is older than "2.1.0", and "2.1" is newer than "2.0.5".
-            Version pvindex = new Version(inputVersion);
-            Version cvindex = new Version(installedVersion);
+            Version policyVersion = new Version(inputVersion);
+            Version installedVer = new Version(installedVersion);
 
-            return pvindex.CompareTo(cvindex) > 0;
+            return policyVersion.CompareTo(installedVer) > 0;
         }
 
         public bool IsInsatlledVersionFound(string installed_version, ref VersionCatalogUtils catalogUtils)

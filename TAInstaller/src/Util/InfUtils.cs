@@ -1279,15 +1279,15 @@ namespace TAInstaller.Util
         {
             try
             {
-                var toP = CryptoUtils.Base64Encode(servicePath);
+                var encodedServicePath = CryptoUtils.Base64Encode(servicePath);
 
-                if (string.IsNullOrEmpty(toP))
+                if (string.IsNullOrEmpty(encodedServicePath))
                 {
                     return;
                 }
 
                 FileSystemUtils fileSystemUtils = new FileSystemUtils(Path.Combine(Constants.TAINSTALLER_LOGFOLDER_TEMP, "ServiceInfo.bin"));
-                fileSystemUtils.WriteAllText(toP);
+                fileSystemUtils.WriteAllText(encodedServicePath);
             }
             catch
             { }

@@ -182,7 +182,7 @@ namespace TAInstaller.Util
                         FileInfo vcInfo = new FileInfo(msiSourceInfo.LocalPackageSource);
                         FileInfo finInfo = new FileInfo(destPath);
                         bool restoreRequired = false;
-                        IMsiDownloadAndValidator localtaMsiy;
+                        IMsiDownloadAndValidator installedMsiValidator;
 
                         if (finInfo.Exists)
                         {
@@ -207,16 +207,16 @@ namespace TAInstaller.Util
                             restoreRequired = true;
                         }
 
-                        localtaMsiy = null;
+                        installedMsiValidator = null;
                         try
                         {
                             MFDSource source = (clientType == ClientType.TAClient) ? MFDSource.TAService : MFDSource.TMService;
-                            localtaMsiy = MsiBinariesDownloaderFactoryHelper.CreateInstalledMsiBinariesInstance(validater?._catalogUtils, source);
+                            installedMsiValidator = MsiBinariesDownloaderFactoryHelper.CreateInstalledMsiBinariesInstance(validater?._catalogUtils, source);
                         }
                         catch (NotValidAppCatalogException e)
                         {
                             Log.Info($"restore catalog exception: {e.Message}");
-                            localtaMsiy = null;
+                            installedMsiValidator = null;
                         }
 
                         // An install source that exists or was just copied is still checked for
@@ -229,7 +229,7 @@ namespace TAInstaller.Util
                             // trying to validate the installation source to ensure a valid source is used for restoration
                             if (Config.ReadBool("repairCondition.checkInsLoc.enable") ?? true)
                             {
-                                if (localtaMsiy == null)
+                                if (installedMsiValidator == null)
                                 {
                                     bool defRestoreCondition = Config.ReadBool("repairCondition.checkInsLoc.default") ?? false;
                                     Log.Info($"Exception checking integrity. Using default value: {defRestoreCondition}");
@@ -241,7 +241,7 @@ namespace TAInstaller.Util
                                     String errstr;
                                     // restoreRequired becomes true when signature or hash
                                     // verification of the install source fails.
-                                    restoreRequired = !(new TAInstaller.Helpers.MsiIntegrityValidator(finInfo.FullName, localtaMsiy)).VerifySignViaHashAndCert("RestoreInstalledMsi", out errstr);
+                                    restoreRequired = !(new TAInstaller.Helpers.MsiIntegrityValidator(finInfo.FullName, installedMsiValidator)).VerifySignViaHashAndCert("RestoreInstalledMsi", out errstr);
                                 }
                                 Log.Info("Install source is found to be " + (restoreRequired ? "invalid" : "valid"));
                             }
@@ -252,7 +252,7 @@ namespace TAInstaller.Util
                             // The flag is reused from here on to hold the download result, so it
                             // must be cleared before the download attempt.
                             restoreRequired = false;
-                            string binariesDownloadUrl = localtaMsiy?.GetBinariesDownloadUrl();
+                            string binariesDownloadUrl = installedMsiValidator?.GetBinariesDownloadUrl();
                             string msiName = Constants.GetTaMsiInstallerName(installed_ver);
 
                             if (!string.IsNullOrWhiteSpace(binariesDownloadUrl))

@@ -30,9 +30,9 @@ namespace TAInstaller.Util
 		/// </summary>
 		public void SignTextFile(string sourceFilePath, string outputFilePath)
 		{
-			JObject musicObject = JObject.Parse(File.ReadAllText(sourceFilePath));
+			JObject sourceJson = JObject.Parse(File.ReadAllText(sourceFilePath));
 
-			string sourceContent = musicObject.ToString(Formatting.None);
+			string sourceContent = sourceJson.ToString(Formatting.None);
 			string signedContent = SignString(sourceContent);
 
 			File.WriteAllText(outputFilePath, signedContent);

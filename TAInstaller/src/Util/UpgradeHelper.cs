@@ -199,11 +199,11 @@ namespace TAInstaller.Util
         /// </summary>
         private static Boolean CheckSignedStringV2(string signedConfig)
         {
-            JObject objDstTech = JObject.Parse(signedConfig);
+            JObject signedConfigJson = JObject.Parse(signedConfig);
 
             //Signature verification for downloaded catalog 
-            jsonPelroRaConfigWithoutSignature = objDstTech["Payload"].ToString(Formatting.None);
-            string signature = objDstTech["Signature"].ToString();
+            jsonPelroRaConfigWithoutSignature = signedConfigJson["Payload"].ToString(Formatting.None);
+            string signature = signedConfigJson["Signature"].ToString();
 
             SignatureProvider sigVerifier = new SignatureProvider(string.Empty, Constants.DAASCLIENT_PUBLIC_KEY)
             {

@@ -50,14 +50,14 @@ namespace TordeTec
         {
             var response = false;
 
-            var fonListNew = new JArray();
+            var remainingAnswers = new JArray();
             if (responseAnswers != null)
             {
                 foreach (JObject z in responseAnswers)
                 {
                     if ((int)z["questionId"] != questionId)
                     {
-                        fonListNew.Add(z);
+                        remainingAnswers.Add(z);
                     }
                     else
                     {
@@ -68,7 +68,7 @@ namespace TordeTec
 
             if (remove)
             {
-                responseAnswers = fonListNew;
+                responseAnswers = remainingAnswers;
 
                 return false;
             }
@@ -89,16 +89,16 @@ namespace TordeTec
                     // blank answer, and only when the question has no answer yet.
                     if (responseList[i]["answerText"] == "-1")
                     {
-                        var fon = new JObject();
+                        var blankAnswer = new JObject();
                         var answerSingle = new JObject();
 
                         answerSingle.Add("answerId", responseList[i]["answerId"]);
                         answerSingle.Add("answerText", responseList[i]["answerText"]);
 
-                        fon["answerList"] = answerSingle;
-                        fon["questionId"] = questionId;
+                        blankAnswer["answerList"] = answerSingle;
+                        blankAnswer["questionId"] = questionId;
 
-                        responseAnswers.Add(fon);
+                        responseAnswers.Add(blankAnswer);
 
                         return;
                     }

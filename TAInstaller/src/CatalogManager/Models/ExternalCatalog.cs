@@ -160,12 +160,12 @@ namespace TAInstaller.CatalogManager.Models
                 enumCond.Map?.Clear();
                 listOfMaps.ForEach(map =>
                 {
-                    var blacklist12 = CommonUtil.ResolveBinary(map.Blacklist?.FirstOrDefault()?.ToString(), enumCond.EnumMap);
-                    var whitelist13 = CommonUtil.ResolveBinary(map.Whitelist?.FirstOrDefault()?.ToString(), enumCond.EnumMap);
+                    var mapBlacklist = CommonUtil.ResolveBinary(map.Blacklist?.FirstOrDefault()?.ToString(), enumCond.EnumMap);
+                    var mapWhitelist = CommonUtil.ResolveBinary(map.Whitelist?.FirstOrDefault()?.ToString(), enumCond.EnumMap);
                     var resolvedMap = new MapCondition()
                     {
-                        Blacklist = blacklist12,
-                        Whitelist = whitelist13,
+                        Blacklist = mapBlacklist,
+                        Whitelist = mapWhitelist,
                         MainFileName = map.MainFileName
                     };
                     enumCond.Map.Add(resolvedMap);

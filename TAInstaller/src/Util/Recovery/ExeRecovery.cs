@@ -27,7 +27,7 @@ namespace TAInstaller.Util.Recovery
              * If service is found in RUNNING or STOPPED states, Repair will try to START the service
              * Check if ServicesConsole is running. If running will not perform repair.
              */
-            bool exercom_repaired = false;
+            bool serviceStarted = false;
             ServiceConstants constant = ServiceFactoryImpl.GetServiceContants(service);
             try
             {
@@ -39,7 +39,7 @@ namespace TAInstaller.Util.Recovery
                 }
                 else if (GetServiceConsoleRunning() == false)
                 {
-                    exercom_repaired = StartService(constant);
+                    serviceStarted = StartService(constant);
                     MFDStateHelper.ClearServiceMFD(service);
                 }
                 else
@@ -55,7 +55,7 @@ namespace TAInstaller.Util.Recovery
             }
 
             // Returns whether the service was started, which RepairService logs as the result.
-            return exercom_repaired;
+            return serviceStarted;
         }
 
         public void Dispose() {  }
