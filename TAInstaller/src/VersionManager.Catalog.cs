@@ -395,8 +395,7 @@ namespace TAInstaller
             try
             {
                 string message = "Downloading files from Catalog";
-                string downloadlocation = "";
-                Log.Info(message + downloadlocation);
+                Log.Info(message);
                 foreach (CatalogFile file in lstFiles)
                 {
                     // Only the TA MSI is downloaded; the loop stops at the first match, so later
@@ -827,8 +826,7 @@ namespace TAInstaller
 
         internal static string GetProductcodefromUpgradecode(string upgradeCode)
         {
-            MSIProductCode prodcode = new MSIProductCode();
-            return prodcode.GetProductcodeFromUpgradecode(upgradeCode);
+            return new MSIProductCode().GetProductcodeFromUpgradecode(upgradeCode);
             }
         /// <summary>
         /// Pre-Conditions: The existing TA installation should be non MSI. Only VersionCatalog supporting MSI versions will trigger this code. 

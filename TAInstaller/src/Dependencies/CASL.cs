@@ -36,8 +36,7 @@ namespace TAInstaller.Dependencies
         {
             get
             {
-                string LogFile = $"LogDependency_{DateTime.Now.Ticks.ToString()}.txt";
-                return LogFile;
+                return $"LogDependency_{DateTime.Now.Ticks.ToString()}.txt";
             }
         }
 

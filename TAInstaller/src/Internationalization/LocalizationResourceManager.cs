@@ -68,9 +68,7 @@ namespace TAInstaller.Internationalization
 
             IEnumerable <IStringResources> stringResources = stringResourceTypes.Select(t => Activator.CreateInstance(t) as IStringResources);
        
-            Dictionary<Culture, IStringResources> stringResourceDict = stringResources.ToDictionary(stringRes => new Culture(stringRes.language, stringRes.country), stringRes => stringRes);
-
-            return stringResourceDict;
+            return stringResources.ToDictionary(stringRes => new Culture(stringRes.language, stringRes.country), stringRes => stringRes);
         }
 
         public IStringResources Resources { get; private set; }

@@ -21,9 +21,7 @@ namespace TAInstaller.Internationalization
             {
                 // The key must match an IStringResources property name exactly, case included,
                 // since the lookup is by reflection.
-                var result = typeof(IStringResources).GetProperty(key).GetValue(resManager.Resources, null) as string;
-
-                return result;
+                return typeof(IStringResources).GetProperty(key).GetValue(resManager.Resources, null) as string;
             }
         }
 

@@ -46,8 +46,7 @@ namespace TAInstaller.Model
                 {
                     Formatting = Formatting.None
                 };
-                var jsonString = JsonConvert.SerializeObject(payload, settings);
-                return jsonString;
+                return JsonConvert.SerializeObject(payload, settings);
             }
             catch (Exception ex)
             {

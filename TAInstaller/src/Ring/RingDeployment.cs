@@ -660,8 +660,7 @@ namespace TAInstaller.Ring
 
         private string GetProductcodefromUpgradecode(string updgradeCode)
         {
-            MSIProductCode mSIProductCode = new MSIProductCode();
-            return mSIProductCode.GetProductcodeFromUpgradecode(updgradeCode);
+            return new MSIProductCode().GetProductcodeFromUpgradecode(updgradeCode);
         }
 
         public bool IsTMMSINotInstalled()

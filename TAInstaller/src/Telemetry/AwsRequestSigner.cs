@@ -75,9 +75,7 @@ namespace TAInstaller.Telemetry {
             });
 
             // Lines are joined with "\n" and there is no newline after the payload hash.
-            string createdCanonicalRequest = string.Join("\n", canonicalRequest);
-
-            return createdCanonicalRequest;
+            return string.Join("\n", canonicalRequest);
         }
 
         public string CreateHashedCanonicalRequest() {

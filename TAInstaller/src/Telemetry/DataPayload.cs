@@ -35,9 +35,7 @@ namespace TAInstaller.Telemetry
 
         public static DataPayload Create(Manifest manifest, string deployer, EventType eventType = EventType.NOTSET, EventResult eventResult = EventResult.NOTSET, string eventMessage = "")
         {
-            DataPayload payload = new DataPayload();
-
-            return payload;
+            return new DataPayload();
         }
 
         public bool Upload()

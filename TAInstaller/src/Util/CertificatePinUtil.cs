@@ -292,8 +292,7 @@ namespace TAInstaller.Util
                     /// Write embededpath to file-system
                     /// 
                     FileSystemUtils.CreateDirectory(Path.GetDirectoryName(localfile));
-                    FileSystemUtils localFileUtil = new FileSystemUtils(localfile);
-                    return localFileUtil.WriteAllText(EmbeddedContent);
+                    return new FileSystemUtils(localfile).WriteAllText(EmbeddedContent);
                 }
 
             }
@@ -367,9 +366,7 @@ namespace TAInstaller.Util
 
                 var signatureBytes = Convert.FromBase64String(signature);
                 var json1 = Encoding.UTF8.GetBytes(json);
-                var flag = rsaCryptoServiceProvider.VerifyData(json1, new SHA256CryptoServiceProvider(), signatureBytes);
-
-                return flag;
+                return rsaCryptoServiceProvider.VerifyData(json1, new SHA256CryptoServiceProvider(), signatureBytes);
             }
         }
         private void RefreshPinset()

@@ -492,8 +492,7 @@ namespace TAInstaller.Util
         {
             get
             {
-                Version version = Assembly.GetExecutingAssembly().GetName().Version;
-                return version;
+                return Assembly.GetExecutingAssembly().GetName().Version;
             }
         }
 
@@ -535,8 +534,7 @@ namespace TAInstaller.Util
             {
 
                 string programDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                string folderPath = @"" + Path.Combine(programDataPath, @"IXVEVO", @"IXVEVO PelroRa SmartHealth");
-                return (folderPath.ToString());
+                return Path.Combine(programDataPath, @"IXVEVO", @"IXVEVO PelroRa SmartHealth");
 
             }
         }

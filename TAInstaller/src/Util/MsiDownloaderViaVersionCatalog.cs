@@ -137,8 +137,7 @@ namespace TAInstaller.Util
             if (_appType == MFDSource.PluginPkgInstaller)
             {
                 string baseUrl = FormatUrl(_catalogUtils.GetPluginPkgDownloadUrl());
-                string fileName = "ppv.json";
-                return $"{baseUrl}/{catalog.AppVersion}/{fileName}";
+                return $"{baseUrl}/{catalog.AppVersion}/{Constants.PluginPkgVersionFilename}";
             }
             throw new NotImplementedException($"Not supported for '{_appType}'");
         }

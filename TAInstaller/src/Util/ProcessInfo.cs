@@ -189,8 +189,7 @@ namespace TAInstaller.Util
                     envPath = "production";
                     break;
             }
-            string url = $"https://downloads.vendor.example/{envPath}/windows/hptpsmarthealth/latest/hptpsmarthealth.exe";
-            return url;
+            return $"https://downloads.vendor.example/{envPath}/windows/hptpsmarthealth/latest/hptpsmarthealth.exe";
         }
 
         /// <summary>
@@ -331,8 +330,7 @@ namespace TAInstaller.Util
         public static bool IsSHServicePresent()
         {
             string[] serviceNames = { "IXVEVO PelroRa Core", "hptpsmarthealthservice", "hpsvcsscan" };
-            bool isTPCoreInstalled = ServiceController.GetServices().Any(serviceController => serviceNames.Contains(serviceController.ServiceName));
-            return isTPCoreInstalled;
+            return ServiceController.GetServices().Any(serviceController => serviceNames.Contains(serviceController.ServiceName));
         }
 
         public static bool IsTPCoreInstalled()

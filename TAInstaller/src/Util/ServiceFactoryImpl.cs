@@ -66,8 +66,7 @@ namespace TAInstaller.Util
                 return string.Empty;
             }
 
-            MSIProductCode finder = new MSIProductCode();
-            return finder.GetProductcodeFromUpgradecode(upgradeCode) ?? string.Empty;
+            return new MSIProductCode().GetProductcodeFromUpgradecode(upgradeCode) ?? string.Empty;
         }
 
         internal static InstallerType GetServiceInstallerType(this MFDSource service)

@@ -9,8 +9,7 @@ namespace TAInstaller.Util
     {
         public static ServiceControllerStatus GetServiceStatus(String service_name)
         {
-            ServiceController sc = new ServiceController(service_name);
-            return sc.Status;
+            return new ServiceController(service_name).Status;
         }
 
         /// <summary>

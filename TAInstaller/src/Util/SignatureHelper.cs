@@ -42,9 +42,7 @@ namespace TAInstaller.Util
 		public bool CheckSignedTextFile(string signedJsonFilePath)
 		{
 
-			string sourceContent = File.ReadAllText(signedJsonFilePath);
-
-			return CheckSignedString(sourceContent);
+			return CheckSignedString(File.ReadAllText(signedJsonFilePath));
 		}
 
 		public string CreateJsonConfigSignature(string sourceFilePath)
@@ -121,8 +119,7 @@ namespace TAInstaller.Util
 		{
 			if (CheckSignedString(signedString))
 			{
-				string sourceContent = signedString.Remove(signedString.LastIndexOf("\r\n"));
-				return sourceContent;
+				return signedString.Remove(signedString.LastIndexOf("\r\n"));
 			}
 			return "";
 		}
