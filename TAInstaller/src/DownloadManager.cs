@@ -515,7 +515,7 @@ namespace TAInstaller
                             //Decision to move on to 'Worked' for Success either with proxy or without proxy(Tried by TA)
                             ProxyOutputDecision.HadDirectWorked = true;
                             //To satisfy all the scenarios of 'Proxy' Presence in GPO or not in the JSON File.
-                            TAIProxyResult.PolicyErrorCode = ProxyOutputDecision.IsCurrentProxyPresent ? TAIProxyResult.PolicyErrorCode : 0;
+                            TAIProxyResult.PolicyErrorCode = ProxyOutputDecision.IsCurrentProxyPresent ? TAIProxyResult.PolicyErrorCode : (long)ExitCodes.Success;
                             TAIProxyResult.PolicyErrorMsg = ProxyOutputDecision.IsCurrentProxyPresent ? TAIProxyResult.PolicyErrorMsg : "Operation Successful";
                         }
                         //* If Failed, the Response Object will hold the Error Code and Error Message.
@@ -642,7 +642,7 @@ namespace TAInstaller
                     //Decision to move on to 'Worked' for Success either with proxy or without proxy(Tried by TA)
                     ProxyOutputDecision.HadProxyWorked = true;
                     //To satisfy all the scenarios of 'Proxy' Presence in GPO or not in the JSON File.
-                    TAIProxyResult.PolicyErrorCode = 0;
+                    TAIProxyResult.PolicyErrorCode = (long)ExitCodes.Success;
                     TAIProxyResult.PolicyErrorMsg = "Operation Successful";
                 }
             }
@@ -887,7 +887,7 @@ namespace TAInstaller
                                                             catch (Exception ex)
                                                             {
                                                                 Log.Warning("General Exception when trying to retrieve remote content. Details: " + ex.Message);
-                                                                SetTAIProxyErrorResult(updateProxyInfo, (HttpWebResponse)httpResponse, ex.Message, proxyInfo, usedProxy, false);
+                                                                SetTAIProxyErrorResult(updateProxyInfo, httpResponse, ex.Message, proxyInfo, usedProxy, false);
 
                                                             }
                                                         }
@@ -954,7 +954,7 @@ namespace TAInstaller
                                         catch (Exception ex)
                                         {
                                             Log.Warning("General Exception when trying to retrieve remote content. Details: " + ex.Message);
-                                            SetTAIProxyErrorResult(updateProxyInfo, (HttpWebResponse)httpResponse, ex.Message, proxyInfo, usedProxy, false);
+                                            SetTAIProxyErrorResult(updateProxyInfo, httpResponse, ex.Message, proxyInfo, usedProxy, false);
 
                                         }
                                     }
@@ -999,7 +999,7 @@ namespace TAInstaller
                             //Decision to move on to 'Worked' for Success either with proxy or without proxy(Tried by TA)
                             ProxyOutputDecision.HadDirectWorked = true;
                             //To satisfy all the scenarios of 'Proxy' Presence in GPO or not in the JSON File.
-                            TAIProxyResult.PolicyErrorCode = ProxyOutputDecision.IsCurrentProxyPresent ? TAIProxyResult.PolicyErrorCode : 0;
+                            TAIProxyResult.PolicyErrorCode = ProxyOutputDecision.IsCurrentProxyPresent ? TAIProxyResult.PolicyErrorCode : (long)ExitCodes.Success;
                             TAIProxyResult.PolicyErrorMsg = ProxyOutputDecision.IsCurrentProxyPresent ? TAIProxyResult.PolicyErrorMsg : "Operation Successful";
                         }
                         //* If Failed, the Response Object will hold the Error Code and Error Message.

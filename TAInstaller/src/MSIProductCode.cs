@@ -48,7 +48,7 @@ namespace TAInstaller
                         sb = new StringBuilder(39);
                         result = NativeMethods.MsiEnumRelatedProducts(upgradeCode, 0, productIndex++, sb);
 
-                    } while (!IsProductInstalled(sb.ToString()) && result == 0);
+                    } while (!IsProductInstalled(sb.ToString()) && result == NativeMethods.NoError);
                     if (!string.IsNullOrWhiteSpace(Convert.ToString(sb)))
                     {
                         TAInstaller.Util.Log.Info(string.Format(" ProductCode [{0}], UpgradeCode [{1}]", sb, upgradeCode));
@@ -128,7 +128,7 @@ namespace TAInstaller
             err = NativeMethods.MsiGetProductInfo(productCode, property, buff, ref len);
             TAInstaller.Util.Log.Info(string.Format("{0} :: {1} {2} :: {3}", property, err, buff.Length, buff));
             value = buff?.ToString();
-            return (err == 0);
+            return (err == NativeMethods.NoError);
         }
 
         /// <summary>

@@ -135,14 +135,14 @@ namespace TAInstaller
                         Log.Error("Existing TAInstaller as another instance of TAInstaller is already running");
                         // Environment.Exit ends the process here, so Run is never reached by a
                         // duplicate instance.
-                        Environment.Exit(0);
+                        Environment.Exit((int)ExitCodes.Success);
                     }
 
                 }
                 catch (Exception exec)
                 {
                     Log.Error("Existing TAInstaller as another instance of TAInstaller is already running. " + exec.Message);
-                    Environment.Exit(0);
+                    Environment.Exit((int)ExitCodes.Success);
                 }
 
                 List<string> arguments = args.ToList();
@@ -422,7 +422,7 @@ namespace TAInstaller
             {
                 var handle = GetConsoleWindow();
                 // nCmdShow 0 hides the console window for background runs.
-                ShowWindow(handle, 0); //hide window
+                ShowWindow(handle, Constants.SW_HIDE);
             }
 
             OfflineInstall = lstArgs.Contains("--offlineInstall");
@@ -568,8 +568,7 @@ namespace TAInstaller
             if (args.Contains("--sync-ccd-only"))
             {
                 TAIConfig.GetInstance().LoadJStringObject(string.Empty);
-                ExitCodes rcCode = RemediationAndRecovery.ProcessExternalCatalog(lstArgs);
-                Exit(rcCode, null, false);
+                Exit(RemediationAndRecovery.ProcessExternalCatalog(lstArgs), null, false);
             }
 
             // Guard against running more than once per 23 hours, based on the local timestamp in
@@ -895,7 +894,7 @@ namespace TAInstaller
                 {
                     CleanTAInstallerFolder(false);
                     DeleteTAInstallerFile();
-                    Environment.Exit(0);
+                    Environment.Exit((int)ExitCodes.Success);
                 }
             }
             else if (lstArgs.Contains("--nullDriverInstall"))
@@ -911,7 +910,7 @@ namespace TAInstaller
                     InfUtils.DeleteFusionProductKey();
                 }
                 ReleaseTAInstallerMutex();
-                Environment.Exit(0);
+                Environment.Exit((int)ExitCodes.Success);
 
             }
 
@@ -1614,8 +1613,8 @@ namespace TAInstaller
 
                 if (CommonHelperLibrary.Utils.FileSystemUtils.FilesToDelete.Count > 0)
                 {
-                    int delayTimeInMilliseconds = TAIConfig.GetInstance().ReadInt("waitOnExit.waitTime") ?? 300000;
-                    delayTimeInMilliseconds = Math.Min(delayTimeInMilliseconds, 300000);
+                    int delayTimeInMilliseconds = TAIConfig.GetInstance().ReadInt("waitOnExit.waitTime") ?? Constants.MaxDelayPendingDelete;
+                    delayTimeInMilliseconds = Math.Min(delayTimeInMilliseconds, Constants.MaxDelayPendingDelete);
                     Log.Info($"Delaying Exit for {delayTimeInMilliseconds} milliseconds, for deleting pending files");
                     Thread.Sleep(delayTimeInMilliseconds);
                     Log.Info("Retrying Deleting pending files");

@@ -849,7 +849,7 @@ namespace TAInstaller
                     psi.Arguments = argument;
 
                     var proc = Process.Start(psi);
-                    proc.WaitForExit(30000);
+                    proc.WaitForExit(Constants.PROCESSWAIT_MILLISECONDS);
                     exitCode = proc.ExitCode;
                     Log.Info("TM Depencies installed with exit code", proc.ExitCode);
                     if (exitCode != (int)ExitCodes.Success)

@@ -577,7 +577,7 @@ namespace TAInstaller
 
                 // A non-zero code is thrown only so that the catch below records the service
                 // state. The code itself is still returned.
-                if (exitCode != 0)
+                if (exitCode != (int)ExitCodes.Success)
                 {
                     throw new Exception(string.Format("execute step({0}) failed with #{1}", param, exitCode));
                 }
@@ -835,7 +835,7 @@ namespace TAInstaller
                 // Waits 30 s, then polls up to 5 more times at 50 ms (about 250 ms) before reading
                 // ExitCode. Reading it while the process is still running throws, and that
                 // exception is caught and rethrown below.
-                p.WaitForExit(30 * 1000);
+                p.WaitForExit(Constants.PROCESSWAIT_MILLISECONDS);
                 //Wait briefly to pickup correct value of exitcode as some times its printing wrong/zero code at below line
                 int count = 0;
                 while (!p.HasExited)

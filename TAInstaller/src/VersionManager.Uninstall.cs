@@ -463,8 +463,8 @@ namespace TAInstaller
                     Log.Info("Running application uninstall command: {0}", startInfo.FileName + " " + startInfo.Arguments);
                     // The client gets up to 30 seconds, then 5 more, before files and the service
                     // are removed. A client that is still running after that is not stopped here.
-                    Process.Start(startInfo).WaitForExit(30000); // wait a little to finish up the uninstall
-                    Thread.Sleep(5000);
+                    Process.Start(startInfo).WaitForExit(Constants.PROCESSWAIT_MILLISECONDS); // wait a little to finish up the uninstall
+                    Thread.Sleep(Constants.PROCESSWAIT_SHORT_MILLISECONDS);
                     Log.Info("Application uninstall command complete.");
                 }
             }

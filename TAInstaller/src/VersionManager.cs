@@ -371,7 +371,7 @@ namespace TAInstaller
                 }
                 // A nonzero exit code is logged through the catch and still returned as is, so
                 // callers can tell a cancellation from other failures.
-                if (ret != 0)
+                if (ret != (int)ExitCodes.Success)
                 {
                     throw new Exception(string.Format("execute step({0}) failed with #{1}", switches, ret));
                 }

@@ -55,9 +55,7 @@ namespace TAInstaller.Helpers
             // above 0.0 skips cleanup.
             var conditions = GetFilterData<Version>("TACVersion =");
 
-            var output = conditions?.FirstOrDefault() ?? new Version();
-
-            return output;
+            return conditions?.FirstOrDefault() ?? new Version();
         }
 
         protected virtual List<string> GetFileName()
@@ -142,7 +140,7 @@ namespace TAInstaller.Helpers
                                 // time, and both ends are inclusive. Overlapping patterns can
                                 // return the same file twice.
                                 return fFilters?.
-                                        SelectMany(item => dirInfo.GetFiles((string)item, SearchOption.TopDirectoryOnly))?.
+                                        SelectMany(item => dirInfo.GetFiles(item, SearchOption.TopDirectoryOnly))?.
                                         Where((item) => (item.LastWriteTime >= startDate) && (item.LastWriteTime <= endDate));
                             }
                             else

@@ -47,7 +47,7 @@ namespace TAInstaller.Ring
             else if (InstallTaskScheduled())
             {
                 TAInstaller.Util.Log.Info("Scheduled TA Installation is already in progress. Exiting...");
-                Environment.Exit(0);
+                Environment.Exit((int)ExitCodes.Success);
             }
 
             // Reached only when no delayed task exists; the cleanup task is dropped so it cannot

@@ -474,7 +474,7 @@ namespace TAInstaller.Util
                 proc.Start();
                 // The wait is capped at 30 seconds. If msiexec is still running, reading ExitCode
                 // throws and the catch logs the exception.
-                proc.WaitForExit(30000);
+                proc.WaitForExit(Constants.PROCESSWAIT_MILLISECONDS);
 
                 EventLogUtils.WriteEntryInEvents("RunTMCacheRestore operation performed with exit code" + proc.ExitCode.ToString(), EventLogEntryType.Information, WindowsEventCodes.PelroraUpdater, ProviderName, EventLogEntryType.Information, "HPTAClient");
                 Log.Error("RunTMCacheRestore operation performed with exit code {0}", proc.ExitCode);
@@ -496,8 +496,7 @@ namespace TAInstaller.Util
                 // e.g. 1033 gives ".../tm-mst/1033.mst". A missing key or value throws, and an
                 // empty URL is returned.
                 int lcid = (int)hklm.OpenSubKey(winSetupUinstallPath).GetValue("Language");
-                string lcid_str = lcid.ToString();
-                mstURL = string.Format("https://downloads.vendor.example/tm-mst/{0}.mst", lcid_str); 
+                mstURL = string.Format("https://downloads.vendor.example/tm-mst/{0}.mst", lcid);
             }
             catch (Exception ex)
             {

@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using System;
 using System.Management;
+using TAInstaller.Model;
 
 namespace TAInstaller.Util
 {
@@ -54,7 +55,7 @@ namespace TAInstaller.Util
 					if (string.IsNullOrWhiteSpace(deviceSerialNumber))
 					{
 						SMBIOSdata sMBIOSdata = new SMBIOSdata();
-						deviceSerialNumber = sMBIOSdata.GetSMBIOSPropertyInfo(1, 7);
+						deviceSerialNumber = sMBIOSdata.GetSMBIOSPropertyInfo((int)SMBIOSRawTable.SystemInformation, (int)SystemInformation.SerialNumber);
 					}
 				}
 			}

@@ -21,7 +21,7 @@ namespace TAInstaller.Util
             // Updates count as enabled only when the service is on and the notification level is
             // neither disabled nor 0.
             bool result = updateObj.ServiceEnabled &&
-                          !(notificationLevel == AutomaticUpdatesNotificationLevel.aunlDisabled || (int)notificationLevel == 0);
+                          !(notificationLevel == AutomaticUpdatesNotificationLevel.aunlDisabled || notificationLevel == AutomaticUpdatesNotificationLevel.aunlNotConfigured);
 
             Log.Info("Windows updates are " + (result ? "ON" : "OFF"));
             return result;

@@ -148,7 +148,7 @@ namespace TAInstaller.Util.Recovery
             }
             else
             {
-                exitCode = 0;
+                exitCode = (int)ExitCodes.Success;
                 Log.Info($"Will not wait for process to exit {exeFileInfo}, returning ExitCode :: {exitCode}");
             }
 

@@ -8,6 +8,7 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using TAInstaller.Enums;
 using TAInstaller.Helpers;
+using TAInstaller.Model;
 using TAInstaller.Util;
 using TAInstaller.Util.Recovery;
 
@@ -107,7 +108,7 @@ namespace TAInstaller.Util.Recovery
 
                         // Ends the whole process on purpose and nothing after this runs. The
                         // copied updater carries on with the repair.
-                        Environment.Exit(0);
+                        Environment.Exit((int)ExitCodes.Success);
                     }
                     else
                     {
@@ -336,7 +337,7 @@ namespace TAInstaller.Util.Recovery
                 if (string.IsNullOrWhiteSpace(serialNo))
                 {
                     SMBIOSdata objSMBIOSdata = new SMBIOSdata();
-                    serialNo = objSMBIOSdata.GetSMBIOSPropertyInfo(1, 7);
+                    serialNo = objSMBIOSdata.GetSMBIOSPropertyInfo((int)SMBIOSRawTable.SystemInformation, (int)SystemInformation.SerialNumber);
                 }
             }
             catch (Exception)
