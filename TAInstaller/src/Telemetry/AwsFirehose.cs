@@ -17,12 +17,11 @@ namespace TAInstaller.Telemetry {
         public AwsFirehose(AwsCredentials credentials, string streamName) {
             _credentials = credentials;
             _streamName = streamName;
-            // Refreshed at the start of every Upload and shared within that request. This keeps the request
-            // headers and the signature's date and scope equal.
-            _requestDateTime = DateTime.UtcNow;
         }
 
         public bool Upload(string data) {
+            // Taken anew for each Upload and shared within that request. This keeps the request
+            // headers and the signature's date and scope equal.
             _requestDateTime = DateTime.UtcNow;
             // Record.Data goes out base64-encoded. This exact string is both hashed by the signer
             // and sent as the body, so the two must not diverge.
