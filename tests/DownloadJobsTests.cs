@@ -133,16 +133,23 @@ public class DownloadJobsTests
 		_jobs.Files["/pp/1.0.0.0/ppv.json.gz"] = response => Gzip(Encoding.UTF8.GetBytes(_jobs.Sign(new JObject { ["pluginsRingList"] = new JArray(ring) }.ToString())));
 		_jobs.Files["/installer/data.bin"] = response => Encoding.UTF8.GetBytes(_jobs.PublicKey);
 		var a = Encoding.UTF8.GetBytes("a");
-		var condition = new JObject { ["Name"] = "Ring", ["Type"] = "registry", ["RegKeyPath"] = RingPolicy, ["RegKey"] = "IsVersionPolicy", ["Map"] = new JArray(new JObject { ["MainFileName"] = "a.txt", ["Whitelist"] = new JArray("1") }) };
+		// Two main files share the related file b.txt.
+		JObject Map(string main) => new JObject { ["MainFileName"] = main, ["Whitelist"] = new JArray("1") };
+		JObject Entry(string name) => new JObject { ["FileName"] = name, ["SourceLocation"] = _jobs.BaseUrl + "/ext", ["Destination"] = "", ["Hashsha256"] = BitConverter.ToString(SHA256.Create().ComputeHash(a)).Replace("-", "") };
+		JObject Dependency(string main) => new JObject { ["MainFileName"] = main, ["RelatedFiles"] = new JArray("b.txt") };
+		var condition = new JObject { ["Name"] = "Ring", ["Type"] = "registry", ["RegKeyPath"] = RingPolicy, ["RegKey"] = "IsVersionPolicy", ["Map"] = new JArray(Map("a.txt"), Map("c.txt")) };
 		var catalog = new JObject
 		{
 			["Metadata"] = new JObject { ["ApplicationVersion"] = "1.0", ["CatalogDestinationBasePath"] = destination },
-			["Files"] = new JArray(new JObject { ["FileName"] = "a.txt", ["SourceLocation"] = _jobs.BaseUrl + "/ext", ["Destination"] = "", ["Hashsha256"] = BitConverter.ToString(SHA256.Create().ComputeHash(a)).Replace("-", "") }),
+			["Files"] = new JArray(Entry("a.txt"), Entry("b.txt"), Entry("c.txt")),
 			["Conditions"] = new JArray(condition),
-			["Dependencies"] = new JArray(new JObject { ["MainFileName"] = "a.txt", ["RelatedFiles"] = new JArray() }),
+			["Dependencies"] = new JArray(Dependency("a.txt"), Dependency("c.txt")),
 		};
 		_jobs.Files["/ext/DiagLib.json"] = response => Encoding.UTF8.GetBytes(_jobs.Sign(catalog.ToString()));
-		_jobs.Files["/ext/a.txt.gz"] = response => Gzip(a);
+		foreach (var name in new[] { "a", "b", "c" })
+		{
+			_jobs.Files["/ext/" + name + ".txt.gz"] = response => Gzip(a);
+		}
 		var version = FileVersionInfo.GetVersionInfo(Path.Combine(_jobs.BinFolder, "TAInstaller.exe")).FileVersion;
 		Cache(Path.Combine(Constants.PINSET_FOLDER, "leaf-pinset-header.cached"), new JObject { ["current-app-version"] = version, ["main-pinset-dt"] = DateTime.Now.Date.ToString(), ["x-amz-meta-taiconfig-headerinfo-v1"] = "1" });
 		Directory.CreateDirectory(Path.Combine(Constants.CATALOG_Temp_PATH, "DiagLib"));
@@ -151,6 +158,7 @@ public class DownloadJobsTests
 		{
 			var run = _jobs.Run("--install", "--deployer", "HPSA");
 			Assert.Contains("Total to be processed libraries: DiagLib", run.Log);
+			Assert.Contains("Number of files to Process is: #3 ", run.Log);
 			Assert.Equal(a, File.ReadAllBytes(Assert.Single(Directory.GetFiles(destination, "a.txt", SearchOption.AllDirectories))));
 			Assert.False(File.Exists(Path.Combine(Constants.CATALOG_Temp_PATH, "DiagLib", "old.txt")));
 		}

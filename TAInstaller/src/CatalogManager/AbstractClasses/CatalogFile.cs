@@ -53,9 +53,8 @@ namespace TAInstaller.CatalogManager.AbstractClasses
         }
         public void DecreaseRefereceCount()
         {
-            // Main files (count -1) are never decremented. A non-main file at 0 can still go to -1
-            // and then reads as a main file.
-            if (ReferencesCount < 0)
+            // Main files (count -1) are never decremented, and a non-main file stops at 0.
+            if (ReferencesCount <= 0)
             {
                 return;
             }
@@ -63,8 +62,8 @@ namespace TAInstaller.CatalogManager.AbstractClasses
         }
 
         /// <summary>
-        /// Equality uses only FileName and FileVersion, but GetHashCode also mixes in mutable
-        /// fields. Equal objects can hash differently, which breaks use as dictionary or set keys.
+        /// Equality and GetHashCode use only FileName and FileVersion, so a file stays the same set
+        /// or dictionary key while its download flag and reference count change.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -85,12 +84,6 @@ namespace TAInstaller.CatalogManager.AbstractClasses
             var hashCode = 322845053;
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(FileName);
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(FileVersion);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(SourceLocation);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Destination);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Hashsha256);
-            hashCode = hashCode * -1521134295 + DownloadRequired.GetHashCode();
-            hashCode = hashCode * -1521134295 + IsMainFile.GetHashCode();
-            hashCode = hashCode * -1521134295 + ReferencesCount.GetHashCode();
             return hashCode;
         }
     }
