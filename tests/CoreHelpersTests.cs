@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Diagnostics;
@@ -6,7 +7,9 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
+using TAInstaller.Enums;
 using TAInstaller.Model;
+using TAInstaller.Ring;
 using TAInstaller.Util;
 using Xunit;
 
@@ -90,6 +93,49 @@ public class CoreHelpersTests
     {
         Assert.Equal("HPTouchpointAnalyticsClient.msi", Constants.GetTaMsiInstallerName("4.2.999.0"));
         Assert.Equal("HPInsightsAnalytics.msi", Constants.GetTaMsiInstallerName("10.0.0.0"));
+    }
+
+    [Fact]
+    public void PolicyOutputHash_DropsARepeatedPluginPackageNonRingInitiatedEvent()
+    {
+        var cache = Path.Combine(Constants.TAINSTALLER_LOGFOLDER_TEMP, "PelroraHashContent.json");
+        var output = RingPolicyOutput.Getinstance();
+        var result = ApplicationInstallResult.GetPluginPkgPolicyActionAppInstance();
+        result.Policy = PolicyEnum.VersionNonRing;
+        result.Action = ActionEnum.Initiated;
+        try
+        {
+            File.Delete(cache);
+            for (int run = 1; run <= 2; run++)
+            {
+                output.appInfo = new List<ApplicationInstallResult> { result };
+                new ProxyResultHelper().VerifyPelroRaDataHash(ref output, false);
+            }
+            Assert.Empty(output.appInfo);
+        }
+        finally
+        {
+            output.appInfo = null;
+            File.Delete(cache);
+        }
+    }
+
+    [Fact]
+    public void PelroRaUrl_TakesTheMasterChannelForAPentestServer()
+    {
+        const string agent = @"SOFTWARE\MellaDor\IXVEVO Touchpoint Manager\Agent";
+        try
+        {
+            using (var key = Registry.LocalMachine.CreateSubKey(agent))
+            {
+                key.SetValue("Server", "https://uspentestms.daas.example/");
+            }
+            Assert.EndsWith("/master/microsoft/tm-client/", UpgradeHelper.GeneratePelroRaURL());
+        }
+        finally
+        {
+            RegistryUtils.DeleteRegValue(agent, "Server");
+        }
     }
 
     [Fact]

@@ -280,7 +280,7 @@ namespace TAInstaller.Ring
                                 if (appResult.Action == ActionEnum.Initiated)
                                 {
                                     encodedDataObj.PluginPkgNonRingISHashEncodeData = GetHashEncodedData(appResult);
-                                    isResultEqual = encodedDataObj.PluginPkgNonRingISHashEncodeData == PelroRaHashObj.PluginPkgISRing || skipMatchResultHash;
+                                    isResultEqual = encodedDataObj.PluginPkgNonRingISHashEncodeData == PelroRaHashObj.PluginPkgISNonRing || skipMatchResultHash;
                                 }
                             }
                             else//Plugin Pakc Ring scenario
@@ -388,6 +388,7 @@ namespace TAInstaller.Ring
                 pelroRaHashObj.PluginPkgISRing = encodedDataObj.PluginPkgRingISHashEncodeData;
                 pelroRaHashObj.PluginPkgSorFRing = encodedDataObj.PluginPkgRingCSorFHashEncodeData;
                 pelroRaHashObj.PluginPkgSorFNonRing = encodedDataObj.PluginPkgNonRingCSorFHashEncodeData;
+                pelroRaHashObj.PluginPkgISNonRing = encodedDataObj.PluginPkgNonRingISHashEncodeData;
             }
         }
     }

@@ -98,6 +98,9 @@ namespace TAInstaller.Ring
         [JsonProperty("PluginPkgSorFNonRing")]
         public string PluginPkgSorFNonRing { get; set; }
 
+        [JsonProperty("PluginPkgISNonRing")]
+        public string PluginPkgISNonRing { get; set; }
+
         [JsonProperty("TAI")]
         public string TAI { get; set; }
         private PelroRaHashDataClass()

@@ -157,13 +157,13 @@ namespace TAInstaller.Util
                     {
                         pelroraurl = pelroraurl + "staging/";
                     }
-                    else if (stagedTMUrl.Contains("daas.example") || stagedTMUrl.Contains("eu.daas.example"))
-                    {
-                        pelroraurl = pelroraurl + "production/";
-                    }
                     else if (stagedTMUrl.Contains("uspentestms"))
                     {
                         pelroraurl = pelroraurl + "master/";
+                    }
+                    else if (stagedTMUrl.Contains("daas.example") || stagedTMUrl.Contains("eu.daas.example"))
+                    {
+                        pelroraurl = pelroraurl + "production/";
                     }
                     else
                     {
