@@ -843,6 +843,11 @@ namespace TAInstaller
                         WindowStyle = ProcessWindowStyle.Hidden
                     };
 
+                    if (!SecurityUtils.IsTrustedByWindows(new FileInfo(psi.FileName)))
+                    {
+                        throw new Exception($"'{psi.FileName}' has no signature that Windows trusts");
+                    }
+
                     //Verb is used to set Admin previlage
                     string argument = "/passive /norestart";
                     psi.Verb = "runas";

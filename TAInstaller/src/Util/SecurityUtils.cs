@@ -119,7 +119,7 @@ namespace TAInstaller.Util
         /// <summary>
         /// Whether WinVerifyTrust accepts the file's signature and content.
         /// </summary>
-        private static bool IsTrustedByWindows(FileInfo file)
+        internal static bool IsTrustedByWindows(FileInfo file)
         {
             IntPtr fileInfo = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NativeMethods.WinTrustFileInfo)));
             Marshal.StructureToPtr(new NativeMethods.WinTrustFileInfo { pcwszFilePath = file.FullName }, fileInfo, false);
