@@ -163,7 +163,7 @@ namespace TordeTec
                 { "%reptype%", campaignBackend["repType"] }
             }
             .Aggregate(url, (current, kvp) => string.IsNullOrEmpty(kvp.Value) ?
-                Regex.Replace(current, @"[\?\&][^\?\&]*?" + kvp.Key, "", RegexOptions.IgnoreCase) : Regex.Replace(current, kvp.Key, kvp.Value, RegexOptions.IgnoreCase));
+                Regex.Replace(current, @"[\?\&][^\?\&]*?" + kvp.Key, "", RegexOptions.IgnoreCase) : Regex.Replace(current, kvp.Key, Uri.EscapeDataString(kvp.Value), RegexOptions.IgnoreCase));
         }
 
         string Unescape(string text)
